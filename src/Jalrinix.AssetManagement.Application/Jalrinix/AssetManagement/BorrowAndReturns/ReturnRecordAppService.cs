@@ -1,0 +1,70 @@
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
+using System.Linq.Dynamic.Core;
+using System.Runtime.InteropServices.Marshalling;
+using System.Threading.Tasks;
+using Jalrinix.AssetManagement.Assets;
+using Jalrinix.AssetManagement.BorrowAndReturns.Dtos;
+using Jalrinix.AssetManagement.Permissions;
+using Jalrinix.AttachmentManagement.Domain.BusinessAttachments;
+using Jalrinix.AttachmentManagement.Domain.BusinessAttachments.Dtos;
+using Jalrinix.Coder.Application.Contracts;
+using Jalrinix.Coder.Application.Contracts.Dtos;
+using System.Linq;
+using Volo.Abp;
+using System;
+using Volo.Abp.Application.Dtos;
+using Volo.Abp.Application.Services;
+using Volo.Abp.BackgroundJobs;
+using Volo.Abp.Domain.Repositories;
+namespace Jalrinix.AssetManagement.BorrowAndReturns;
+
+
+[Volo.Abp.RemoteServiceAttribute(IsEnabled = false)]
+[Microsoft.AspNetCore.Authorization.Authorize] public class ReturnRecordAppService : CrudAppService<ReturnRecord,ReturnRecordDto, Guid, ReturnRecordGetListInput, CreateUpdateReturnRecordDto, CreateUpdateReturnRecordDto>, IReturnRecordAppService
+{
+    private readonly Jalrinix.AssetManagement.Assets.IAssetRepository _assetRepository;
+    private readonly IReturnRecordRepository _returnRecordRepository;
+    private readonly IAssetBorrowReturnRecordRepository _assetBorrowReturnRecordRepository;
+    public ReturnRecordAppService(Jalrinix.AssetManagement.Assets.IAssetRepository assetRepository,IReturnRecordRepository returnRecordRepository
+        ,IAssetBorrowReturnRecordRepository assetBorrowReturnRecordRepository) : base(returnRecordRepository)
+    {
+        _assetRepository = assetRepository;
+        _returnRecordRepository = returnRecordRepository;
+        _assetBorrowReturnRecordRepository = assetBorrowReturnRecordRepository;
+    }
+
+    protected override async Task<IQueryable<ReturnRecord>> CreateFilteredQueryAsync(ReturnRecordGetListInput input)
+    {
+        return (await base.CreateFilteredQueryAsync(input))
+            .WhereIf(input.UserId.HasValue, x => x.UserId == input.UserId)
+            .WhereIf(input.OrganizationUnitId.HasValue, x => x.OrganizationUnitId == input.OrganizationUnitId)
+            .WhereIf(input.ReturnTime.HasValue, x => x.ReturnTime == input.ReturnTime)
+            .WhereIf(!input.OrderCode.IsNullOrWhiteSpace(), x => x.OrderCode.Contains(input.OrderCode!));
+
+    }
+    protected override async Task<ReturnRecord> MapToEntityAsync(CreateUpdateReturnRecordDto createInput)
+    {
+        var d = await base.MapToEntityAsync(createInput);
+        d.SetOrder(createInput.OrderId, createInput.OrderCode);
+        return d;
+    }
+    public override async Task<ReturnRecordDto> CreateAsync(CreateUpdateReturnRecordDto input)
+    {
+        var d = await base.CreateAsync(input);
+        foreach (var item in input.AssetIds)
+        {
+            var jieyong = await _assetBorrowReturnRecordRepository.FirstOrDefaultAsync(x => x.AssetId == item && x.ReturnRecordId == null);
+            if (jieyong == null)
+            {
+                throw new Volo.Abp.UserFriendlyException($"资产{item}未被借用，无法归还");
+            }
+            var asset = await _assetRepository.GetAsync(item);
+            asset.SetStatus(AssetStatus.InStore);
+            await _assetRepository.UpdateAsync(asset);
+            jieyong.Return(d.Id);
+            await _assetBorrowReturnRecordRepository.UpdateAsync(jieyong);
+        }
+        return d;
+    }
+}

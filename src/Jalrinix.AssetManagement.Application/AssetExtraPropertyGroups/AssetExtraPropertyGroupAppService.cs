@@ -1,4 +1,3 @@
-using Jalrinix.AssetManagement.AssetExtraPropertyConfigs;
 using Jalrinix.AssetManagement.AssetExtraPropertyGroups.Dtos;
 using Jalrinix.AssetManagement.Assets;
 using Microsoft.AspNetCore.Authorization;

@@ -9,7 +9,6 @@ using Jalrinix.AssetManagement.AssetExtraProperties;
 using Jalrinix.AssetManagement.AssetLinks;
 using Jalrinix.AssetManagement.Assets.Dtos;
 using Jalrinix.Basals.BaseDatas;
-using Jalrinix.Coder.Coders;
 using Jalrinix.ExtendPropertyManagement.ExtendProperties;
 using Jalrinix.Utility;
 using Microsoft.AspNetCore.Authorization;
@@ -18,9 +17,6 @@ using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
 using Jalrinix.AssetManagement.AssetExtraProperties.Dtos;
-using Jalrinix.AssetManagement.AssetLabels;
-using Jalrinix.AssetManagement.AssetLabels.Dtos;
-using Jalrinix.AssetManagement.AssetLinks.Contracts;
 using Jalrinix.Coder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
@@ -64,13 +60,13 @@ namespace Jalrinix.AssetManagement.Assets
                 }
             }
 
-            var entiyty = await base.MapToEntityAsync(input);
+            var entiyty = await MapToEntityAsync(input);
 
             await _assetRepository.InsertAsync(entiyty);
 
             await _assetExtraPropertyManager.CreateAsync(entiyty.Id, input.ExtraProperties.Convert(), true);
 
-            return await MapToAssetDtoAsync(entiyty);
+            return await GetAsync(entiyty.Id);
         }
 
         /// <summary>
@@ -89,6 +85,32 @@ namespace Jalrinix.AssetManagement.Assets
             }
 
             await DeleteExtraPropertiesAsync(id);
+            await base.DeleteAsync(id);
+        }
+
+        /// <summary>
+        /// 移除资产的扩展属性值
+        /// </summary>
+        private async Task DeleteExtraPropertiesAsync(Guid id)
+        {
+            await _assetExtraPropertyRepository.DeleteAsync(x => x.AssetId == id);
+        }
+
+        /// <summary>
+        /// 映射扩展属性值到Dto
+        /// </summary>
+        private void MapExtraConfigValues(AssetDto dto, Dictionary<string, string> values)
+        {
+            dto.ExtraProperties = values.MapToDtos();
+        }
+
+        /// <summary>
+        /// 映射资产自身的扩展属性到Dto
+        /// </summary>
+        private Task MapExtendPropertyAsync(AssetDto dto, List<ExtendProperty> extendProperties)
+        {
+            dto.ExtraProperties.AddRange(extendProperties.Select(x => new ExtendPropertyDescriptorDto { FieldName = x.FieldName, Value = x.Value }));
+            return Task.CompletedTask;
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Jalrinix.AssetManagement.Assets.Dtos;
-using Jalrinix.AssetManagement.Permissions;
-using Jalrinix.ValueTaker.ValueTakers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
 using Volo.Abp;
@@ -13,7 +11,6 @@ using Volo.Abp.Domain.Repositories;
 using Volo.Abp.ObjectMapping;
 using Jalrinix.AssetManagement.AssetExtraProperties;
 using Jalrinix.AssetManagement.AssetExtraProperties.Dtos;
-using Jalrinix.ExtendPropertyManagement.ExtraProperties;
 
 namespace Jalrinix.AssetManagement.Assets;
 

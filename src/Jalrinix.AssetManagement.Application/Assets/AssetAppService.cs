@@ -19,10 +19,6 @@ using OfficeOpenXml;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Jalrinix.ValueTaker;
-using Jalrinix.AttachmentManagement.Attachments.Dtos;
-using Volo.Abp.Content;
-using Jalrinix.AttachmentManagement.FileContainers;
-using Jalrinix.AssetManagement.AvgPriceHistories;
 using OfficeOpenXml.Style;
 using Volo.Abp.Application.Services;
 using Volo.Abp.IO;
@@ -136,7 +132,6 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
         try
         {
             File.Copy(templatePath, targetFile);
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
 
             var positions = await GetBaseDataDtosByCategoryAsync("positions")
                 .ConfigureAwait(false);
@@ -157,7 +152,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
             //责任中心数据Sheet处理
             SetAdscriptionsToExcel(package, assetAdscriptions);
 
-            await package.SaveAsAsync(new FileInfo(targetFile)).ConfigureAwait(false);
+            package.SaveAs(new FileInfo(targetFile));
         }
         catch (Exception e)
         {

@@ -1,7 +1,6 @@
 using System.Linq.Dynamic.Core;
 using Jalrinix.AssetManagement.BorrowAndReturns.Dtos;
 using Jalrinix.AssetManagement.BorrowAndReturns.Models;
-using Jalrinix.AssetManagement.Entities;
 using Microsoft.AspNetCore.Authorization;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Threading.Tasks;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Timing;
 using IClock = Volo.Abp.Timing.IClock;

@@ -1,6 +1,4 @@
 using Jalrinix.AssetManagement.AssetExtraProperties;
-using Jalrinix.AssetManagement.AssetExtraPropertyConfigs;
-using Jalrinix.AssetManagement.AssetPositions;
 using Jalrinix.AssetManagement.Assets.Dtos;
 using Microsoft.AspNetCore.Authorization;
 using Jalrinix.AttachmentManagement.Attachments;
@@ -30,7 +28,6 @@ using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.ObjectMapping;
 using Volo.Abp;
-using Jalrinix.AssetManagement.AssetManagers;
 
 namespace Jalrinix.AssetManagement.Assets;
 

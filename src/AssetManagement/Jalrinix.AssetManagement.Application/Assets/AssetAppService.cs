@@ -1,11 +1,9 @@
 using Jalrinix.AbpExtensions.EpPlus;
 using Jalrinix.AssetManagement.AssetAdscriptions;
 using Jalrinix.AssetManagement.AssetExtraProperties.Dtos;
-using Jalrinix.AssetManagement.AssetExtraPropertyConfigs;
 using Jalrinix.AssetManagement.AssetLinks;
 using Jalrinix.AssetManagement.Assets.Dtos;
 using Jalrinix.Basals.BaseDatas;
-using Jalrinix.Basals.Organization;
 using Jalrinix.ExtendPropertyManagement.ExtendProperties;
 using Jalrinix.ExtendPropertyManagement.ExtendProperties.Dtos;
 using Jalrinix.Utility.Linqs;
@@ -283,7 +281,6 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
         {
             File.Copy(path, tempPath);
 
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
             var positions = await GetBaseDataDtosByCategoryAsync("positions").ConfigureAwait(false);
             var assetAdscriptions = await _assetAdscriptionRepository.GetListAllAsync(null, null, false).ConfigureAwait(false);
 
@@ -295,7 +292,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                 await SetOrganizationUnitsToExcel(package).ConfigureAwait(false);
                 SetAdscriptionsToExcel(package, assetAdscriptions);
 
-                await package.SaveAsAsync(new FileInfo(tempPath)).ConfigureAwait(false);
+                package.SaveAs(new FileInfo(tempPath));
             }
         }
         catch (Exception e)

@@ -2,34 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Jalrinix.AssetManagement.AssetAdscriptionCatalogs;
 using Jalrinix.AssetManagement.AssetAdscriptions;
 using Jalrinix.AssetManagement.AssetAdscriptions.Dtos;
-using Jalrinix.AssetManagement.AssetAllocateRequests;
-using Jalrinix.AssetManagement.AssetBusinesses;
-using Jalrinix.AssetManagement.AssetCategories;
-using Jalrinix.AssetManagement.AssetCatalogs;
 using Jalrinix.AssetManagement.AssetExtraProperties;
 using Jalrinix.AssetManagement.AssetExtraProperties.Dtos;
-using Jalrinix.AssetManagement.AssetExtraPropertyConfigs;
 using Jalrinix.AssetManagement.AssetLinks;
-using Jalrinix.AssetManagement.AssetProperties;
 using Jalrinix.AssetManagement.Assets.Dtos;
-using Jalrinix.AssetManagement.AssetSource;
-using Jalrinix.AssetManagement.AssetStoragers;
-using Jalrinix.AssetManagement.Buildings;
-using Jalrinix.AssetManagement.Codes;
-using Jalrinix.AssetManagement.Domain.AssetCategories.Dtos;
-using Jalrinix.AssetManagement.Domain.Shared.Assets;
-using Jalrinix.AssetManagement.ImportAssetRecords;
-using Jalrinix.AssetManagement.ImportRecords;
-using Jalrinix.AssetManagement.Permissions;
-using Jalrinix.AssetManagement.Rooms;
 using Jalrinix.AssetManagement.Tags;
-using Jalrinix.AssetManagement.UseMappings;
+using Jalrinix.AssetManagement.Tags.Dtos;
 using Jalrinix.AttachmentManagement.Attachments;
 using Jalrinix.AttachmentManagement.PhotoAlbums;
-using Jalrinix.ExtendPropertyManagement.ExtendPropertyDescriptors;
 using Jalrinix.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Configuration;
@@ -48,7 +30,7 @@ namespace Jalrinix.AssetManagement.Assets
             var dto = await base.MapToGetOutputDtoAsync(item.Asset).ConfigureAwait(false);
 
             //标签
-            dto.Tags = item.Asset.Tags.Select(x => x.Tag.Name).ToList();
+            dto.Tags = ObjectMapper.Map<List<Tag>, List<TagDto>>(item.Asset.Tags.Select(x => x.Tag).ToList());
 
             //拓展属性
             var adscriptionIds = item.Asset.AssetAdscriptions.Select(x => x.AssetAdscriptionId).ToList();

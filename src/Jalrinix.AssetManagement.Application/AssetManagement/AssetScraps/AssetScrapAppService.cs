@@ -6,7 +6,6 @@ using System.Linq.Dynamic.Core;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Repositories;
 
 namespace Jalrinix.AssetManagement.AssetScraps

@@ -20,7 +20,6 @@ using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.BackgroundJobs;
-using Volo.Abp.Content;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Json;
 using Volo.Abp.Users;

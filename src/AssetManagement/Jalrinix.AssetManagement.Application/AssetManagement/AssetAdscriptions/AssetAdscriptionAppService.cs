@@ -1,6 +1,5 @@
 using Jalrinix.AssetManagement.Assets;
 using Jalrinix.AssetManagement.AssetAdscriptions.Dtos;
-using Jalrinix.AssetManagement.AssetExtraPropertyConfigs;
 using Jalrinix.AssetManagement.Localization;
 using Jalrinix.ExtendPropertyManagement.ExtendProperties;
 using Jalrinix.ExtendPropertyManagement.ExtendProperties.Dtos;

@@ -3,21 +3,16 @@ using DataPipeline.Application.Contracts;
 using Jalrinix.AssetManagement.AssetAdscriptions;
 using Jalrinix.AssetManagement.Assets.Dtos;
 using Jalrinix.AssetManagement.AssetExtraProperties.Dtos;
-using Jalrinix.AssetManagement.AssetExtraPropertyConfigs;
 using Jalrinix.AssetManagement.AssetLinks;
 using Jalrinix.AssetManagement.Assets.Extensions;
-using Jalrinix.AssetManagement.BussinessExpands;
 using Jalrinix.AssetManagement.Devices;
-using Jalrinix.AssetManagement.Exceptions;
 using Jalrinix.AssetManagement.Localization;
-using Jalrinix.AssetManagement.Permissions;
 using Jalrinix.AssetManagement.Tags;
 using Jalrinix.AssetManagement.Tags.Dtos;
 using Jalrinix.AttachmentManagement.Attachments;
 using Jalrinix.AttachmentManagement.PhotoAlbums;
 using Jalrinix.ExtendPropertyManagement.ExtendProperties;
 using Jalrinix.ExtendPropertyManagement.ExtendProperties.Dtos;
-using Jalrinix.Utility.Extensions;
 using Jalrinix.Utility.Linqs;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
@@ -30,7 +25,6 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Volo.Abp;
-using Volo.Abp.Authorization.Permissions;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.BackgroundJobs;
@@ -40,13 +34,9 @@ using Volo.Abp.Http;
 using Volo.Abp.Json;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Guids;
-using Jalrinix.AssetManagement.AssetCategories;
-using DataPipeline.Application.Contracts.Pipelines.DataPipelineNodeMetaDatas;
 using Jalrinix.AbpExtensions.EpPlusExtensions;
 using Jalrinix.AssetManagement.Assets.Options;
 using Volo.Abp.Uow;
-using Jalrinix.AssetManagement.Regions;
-using Volo.Abp.Logging;
 using Volo.Abp.Auditing;
 
 namespace Jalrinix.AssetManagement.Assets
@@ -146,32 +136,6 @@ namespace Jalrinix.AssetManagement.Assets
 
 
         /// <summary>
-        /// create mapping
-        /// </summary>
-        /// <param name="createInput"></param>
-        /// <returns></returns>
-        protected override async Task<Asset> MapToEntityAsync(AssetCreateDto createInput)
-        {
-            var asset = await base.MapToEntityAsync(createInput); ;
-            await SetAssetLinkSource(asset, createInput.LinkSourceNames);
-            await SetAssetAdscriptionKeys(asset, createInput.AssetAdscriptionKeys);
-            return asset;
-        }
-
-        /// <summary>
-        /// update mapping
-        /// </summary>
-        /// <param name="updateInput"></param>
-        /// <param name="entity"></param>
-        /// <returns></returns>
-        protected override async Task MapToEntityAsync(AssetUpdateDto updateInput, Asset entity)
-        {
-            await base.MapToEntityAsync(updateInput, entity); ;
-            await SetAssetLinkSource(entity, updateInput.LinkSourceNames);
-            await SetAssetAdscriptionKeys(entity, updateInput.AssetAdscriptionKeys);
-        }
-
-        /// <summary>
         /// 映射资产的数据到Dto
         /// </summary>
         /// <param name="item"></param>
@@ -229,27 +193,6 @@ namespace Jalrinix.AssetManagement.Assets
                     asset.AddAssetAdscription(assetAdscriptionId);
                 }
             }
-        }
-
-        [UnitOfWork]
-        public async override Task<AssetDto> CreateAsync(AssetCreateDto input)
-        {
-            var dto = await base.CreateAsync(input);
-            return dto;
-        }
-
-
-        public async override Task<AssetDto> UpdateAsync(Guid id, AssetUpdateDto input)
-        {
-            var dto = await base.UpdateAsync(id, input);
-            return dto
-;
-        }
-
-
-        public async override Task DeleteAsync(Guid id)
-        {
-            await base.DeleteAsync(id);
         }
 
         public async Task DeleteByIdsAsync(DeleteManyInput input)

@@ -1,7 +1,6 @@
 using System.Linq;
 using AutoMapper;
 using Jalrinix.AssetManagement.Assets.Dtos;
-using Jalrinix.AssetManagement.AssetCategories.Dtos;
 using Jalrinix.AssetManagement.AssetLinks.Dtos;
 using Jalrinix.AssetManagement.Tags.Dtos;
 using Jalrinix.AssetManagement.AssetScraps.Dtos;
@@ -19,7 +18,6 @@ using Jalrinix.AssetManagement.AssetAdscriptions;
 using Jalrinix.AssetManagement.AssetAdscriptions.Dtos;
 using Jalrinix.AssetManagement.QRCodes.Dtos;
 using Jalrinix.AssetManagement.QRCodes;
-using Jalrinix.AssetManagement.AssetCategories;
 using Volo.Abp.AutoMapper;
 using Jalrinix.AssetManagement.AssetSparepartUsageRecords;
 using Jalrinix.AssetManagement.AssetSparepartUsageRecords.Dtos;
@@ -108,7 +106,10 @@ public class AssetManagementApplicationAutoMapperProfile : Profile
             .ForMember(x => x.AssetAdscriptionKeys, o => o.MapFrom(s => s.AssetAdscriptions.Select(a => a.AssetAdscription.Key).JoinAsString(",")))
             .ForMember(x => x.AssetAdscriptions, o => o.MapFrom(s => s.AssetAdscriptions.Select(t => t.AssetAdscription).ToList()))
             .Ignore(x => x.FileTokens)
-            .Ignore(x => x.ExtraProperties);
+            .Ignore(x => x.ExtraProperties)
+            .Ignore(x => x.AssetCategory)
+            .Ignore(x => x.PhotoAlbums)
+            .Ignore(x => x.Attachments);
     }
 
     private void CreateMapForAssetCreateUpdateDto()
@@ -218,6 +219,8 @@ public class AssetManagementApplicationAutoMapperProfile : Profile
         CreateMap<Jalrinix.ExtendPropertyManagement.ExtendProperties.Dtos.ExtendPropertyDto, AssetExtendPropertyDto>()
             .Ignore(x => x.IsEnable)
             .Ignore(x => x.Adscriptions)
+            .Ignore(x => x.AdscriptionId)
+            .Ignore(x => x.AdscriptionName)
             ;
     }
 

@@ -1,6 +1,5 @@
 using Jalrinix.AssetManagement.Assets;
 using Jalrinix.AssetManagement.AssetLinks.Dtos;
-using Jalrinix.AssetManagement.AssetManagement;
 using Jalrinix.AttachmentManagement;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,8 +13,6 @@ using Volo.Abp;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.EventBus;
-using Volo.Abp.EventBus.Abstractions;
 using Volo.Abp.Guids;
 using Volo.Abp.ObjectMapping;
 

@@ -1,4 +1,3 @@
-using Jalrinix.AssetManagement.Permissions;
 using Jalrinix.AssetManagement.QRCodes.Dtos;
 using Jalrinix.AttachmentManagement;
 using System;
@@ -7,7 +6,6 @@ using System.Threading.Tasks;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Guids;
 

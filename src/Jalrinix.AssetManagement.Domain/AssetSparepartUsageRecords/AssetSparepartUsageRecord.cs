@@ -1,0 +1,8 @@
+using Volo.Abp.Domain.Entities;
+
+namespace Jalrinix.AssetManagement.AssetSparepartUsageRecords;
+
+public class AssetSparepartUsageRecord : Entity<Guid>
+{
+    public Guid AssetId { get; set; }
+}

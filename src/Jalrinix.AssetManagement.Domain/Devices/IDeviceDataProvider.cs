@@ -1,0 +1,5 @@
+namespace Jalrinix.AssetManagement.Devices;
+
+public interface IDeviceDataProvider
+{
+}

@@ -1,0 +1,23 @@
+// Stand-in for Jalrinix.Basals: module and object mappings.
+using AutoMapper;
+using Jalrinix.Basals.BaseDatas;
+using Jalrinix.Basals.BaseDatas.Dtos;
+using Volo.Abp.AutoMapper;
+using Volo.Abp.Modularity;
+
+namespace Jalrinix.Basals;
+
+[DependsOn(typeof(AbpAutoMapperModule))]
+public class BasalsModule : AbpModule
+{
+    public override void ConfigureServices(ServiceConfigurationContext context) =>
+        Configure<AbpAutoMapperOptions>(o => o.AddMaps<BasalsModule>(validate: true));
+}
+
+public class BasalsAutoMapperProfile : Profile
+{
+    public BasalsAutoMapperProfile()
+    {
+        CreateMap<BaseData, BaseDataDto>().Ignore(x => x.Children);
+    }
+}

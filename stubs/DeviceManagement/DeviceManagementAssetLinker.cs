@@ -1,4 +1,4 @@
-// Stand-in for the linked outside system (device management): keeps the asset data linked to it per link source in memory and answers with its own device keys.
+// Stand-in for the linked outside system (device management): keeps the asset data linked to it per link source in memory and answers with its own device ids (Guids) as keys.
 using System.Collections.Concurrent;
 using Jalrinix.AssetManagement.AssetLinks;
 using Volo.Abp.DependencyInjection;
@@ -33,7 +33,7 @@ public class DeviceManagementAssetLinker(DeviceManagementStore store) : IAssetLi
         foreach (var item in data)
         {
             var device = devices.AddOrUpdate(item.Id,
-                _ => new LinkedDevice { DeviceKey = $"DEV-{Guid.NewGuid():N}", Data = item, ExtraProperties = extraProperties },
+                _ => new LinkedDevice { DeviceKey = Guid.NewGuid().ToString(), Data = item, ExtraProperties = extraProperties },
                 (_, d) => { d.Data = item; d.ExtraProperties = extraProperties; return d; });
             result.Result.Add(new AssetLinkResultItem { AssetId = item.Id, DataKey = device.DeviceKey, Remark = item.Name });
         }

@@ -19,6 +19,7 @@ public class FileExtensionService
     public Task<List<T>> LoadFromExcel<T>(string path, Dictionary<string, string> propertyToHeader, int headerRow, int firstCol, int sheetIndex)
         where T : new()
     {
+        if (!Path.IsPathRooted(path) && !File.Exists(path)) path = Path.Combine(AppContext.BaseDirectory, path);
         using var package = new ExcelPackage(new FileInfo(path));
         var sheet = package.Workbook.Worksheets[sheetIndex];
         var headers = propertyToHeader.ToDictionary(x => x.Value.Trim(), x => typeof(T).GetProperty(x.Key)!);

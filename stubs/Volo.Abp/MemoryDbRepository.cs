@@ -43,7 +43,7 @@ public class MemoryDbRepository<TEntity> : IRepository<TEntity> where TEntity : 
             var tenantId = CurrentTenant.Id;
             query = query.Where(e => ((IMultiTenant)e).TenantId == tenantId);
         }
-        return Task.FromResult(query.AsQueryable());
+        return Task.FromResult<IQueryable<TEntity>>(new NullSafeQuery<TEntity>(query));
     }
 
     public virtual Task<IQueryable<TEntity>> WithDetailsAsync() => GetQueryableAsync();
@@ -133,6 +133,31 @@ public class MemoryDbRepository<TEntity, TKey> : MemoryDbRepository<TEntity>, IR
     public virtual async Task DeleteAsync(TKey id, bool autoSave = false, CancellationToken cancellationToken = default)
     {
         if (await FindAsync(id, false, cancellationToken) is { } entity) await DeleteAsync(entity, autoSave, cancellationToken);
+    }
+}
+
+// Queries over the store behave like the database for null strings: `x.Text.Contains(..)` on a null `x.Text` is false, not an exception.
+internal class NullSafeQuery<T> : EnumerableQuery<T>, IQueryProvider
+{
+    public NullSafeQuery(IEnumerable<T> items) : base(items) { }
+    public NullSafeQuery(Expression expression) : base(NullSafeVisitor.Instance.Visit(expression)) { }
+
+    IQueryable IQueryProvider.CreateQuery(Expression expression)
+        => (IQueryable)Activator.CreateInstance(typeof(NullSafeQuery<>).MakeGenericType(expression.Type.GetGenericArguments()[0]), expression)!;
+    IQueryable<TElement> IQueryProvider.CreateQuery<TElement>(Expression expression) => new NullSafeQuery<TElement>(expression);
+    object? IQueryProvider.Execute(Expression expression) => ((IQueryProvider)new EnumerableQuery<T>([])).Execute(NullSafeVisitor.Instance.Visit(expression));
+    TResult IQueryProvider.Execute<TResult>(Expression expression) => ((IQueryProvider)new EnumerableQuery<T>([])).Execute<TResult>(NullSafeVisitor.Instance.Visit(expression));
+}
+
+internal class NullSafeVisitor : ExpressionVisitor
+{
+    public static readonly NullSafeVisitor Instance = new();
+
+    protected override Expression VisitMethodCall(MethodCallExpression node)
+    {
+        node = (MethodCallExpression)base.VisitMethodCall(node);
+        return node is { Object: MemberExpression { Type: var type } member, Type: var result } && type == typeof(string) && result == typeof(bool)
+            ? Expression.AndAlso(Expression.NotEqual(member, Expression.Constant(null, type)), node) : node;
     }
 }
 

@@ -28,8 +28,8 @@ public class AssetScrap : FullAuditedAggregateRoot<Guid>, IMultiTenant
 public enum AssetScrapStatus
 {
     Auditing,
-    Audited,
-    Rejected
+    Rejected,
+    Audited
 }
 
 public interface IAssetScrapRepository : IRepository<AssetScrap, Guid>

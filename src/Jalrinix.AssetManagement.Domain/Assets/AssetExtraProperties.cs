@@ -38,6 +38,9 @@ public class AssetExtraProperty : AggregateRoot<Guid>, IMultiTenant
     public Guid AssetId { get; protected set; }
     public Dictionary<string, string?> Columns { get; protected set; } = new();
 
+    // The values by field name under the enabled configurations, filled when the row is read.
+    public Dictionary<string, string> FieldValues { get; internal set; } = new();
+
     protected AssetExtraProperty() { }
 
     public AssetExtraProperty(Guid id, Guid assetId) : base(id)
@@ -68,6 +71,13 @@ public interface IAssetExtraPropertyRepository : IRepository<AssetExtraProperty,
 
 public class AssetExtraPropertyRepository : MemoryDbRepository<AssetExtraProperty, Guid>, IAssetExtraPropertyRepository
 {
+    public override async Task<IQueryable<AssetExtraProperty>> GetQueryableAsync()
+    {
+        var query = await base.GetQueryableAsync();
+        var configs = await LazyServiceProvider.LazyGetRequiredService<IAssetExtraPropertyConfigManager>().GetEnabledExtendPropertyConfigurationsAsync();
+        foreach (var row in query) row.FieldValues = row.ToDic(configs);
+        return query;
+    }
 }
 
 public interface IAssetExtraPropertyConfigManager
@@ -117,8 +127,9 @@ public class AssetExtraPropertyConfigManager(
             .OrderBy(x => x.Sort).ToList();
     }
 
+    // The adscription's ones, plus the global ones when isAll; without an adscription, the global ones.
     public Task<List<ExtendProperty>> GetEnabledExtendPropertiesAsync(Guid? adscriptionId, bool isAll)
-        => GetEnabledExtendPropertiesAsync(adscriptionId.HasValue ? new List<Guid> { adscriptionId.Value } : null, isAll);
+        => GetEnabledExtendPropertiesAsync(adscriptionId.HasValue ? new List<Guid> { adscriptionId.Value } : null, adscriptionId.HasValue && isAll);
 
     public Task ClearCacheAsync() => Task.CompletedTask;
 

@@ -16,7 +16,7 @@ public class AssetWithDetail(Asset asset, AssetExtraProperty? extraProperty)
 {
     public Asset Asset { get; set; } = asset;
     public AssetExtraProperty? ExtraProperty { get; set; } = extraProperty;
-    public Dictionary<string, string> AssetExtraPropertyConfigs { get; set; } = new();
+    public Dictionary<string, string> AssetExtraPropertyConfigs { get; set; } = extraProperty?.FieldValues ?? new();
     public List<ExtendProperty> ExtendProperties { get; set; } = new();
     public AssetCategory? AssetCategory { get; set; } = asset?.Category;
     public List<PhotoAlbum> PhotoAlbums { get; set; } = new();
@@ -149,7 +149,6 @@ public class AssetRepository : MemoryDbRepository<Asset, Guid>, IAssetRepository
     protected virtual async Task<List<AssetWithDetail>> ToDetailsAsync(List<Asset> assets)
     {
         var rows = (await LazyServiceProvider.LazyGetRequiredService<IAssetExtraPropertyRepository>().GetQueryableAsync()).ToList();
-        var configs = await LazyServiceProvider.LazyGetRequiredService<IAssetExtraPropertyConfigManager>().GetEnabledExtendPropertyConfigurationsAsync();
         var extendProperties = (await LazyServiceProvider.LazyGetRequiredService<IExtendPropertyRepository>().GetQueryableAsync())
             .Where(x => x.EntityTypeName == Asset.EntityTypeName && !string.IsNullOrEmpty(x.EntityId)).ToList();
         var albumManager = LazyServiceProvider.LazyGetRequiredService<IPhotoAlbumManager>();
@@ -160,7 +159,6 @@ public class AssetRepository : MemoryDbRepository<Asset, Guid>, IAssetRepository
             var row = rows.FirstOrDefault(x => x.AssetId == asset.Id);
             result.Add(new AssetWithDetail(asset, row)
             {
-                AssetExtraPropertyConfigs = row?.ToDic(configs) ?? new(),
                 ExtendProperties = extendProperties.Where(x => x.EntityId == Asset.GetEntntyId(asset.Id)).OrderBy(x => x.Sort).ToList(),
                 PhotoAlbums = album == null ? new() : [album],
                 Attachments = album?.Photos.Where(x => x.Attachment != null).Select(x => x.Attachment!).ToList() ?? new()

@@ -14,6 +14,7 @@ public class AssetCategoryDto : EntityDto<Guid>
     public string? Unit { get; set; }
     public string? Description { get; set; }
     public string? Adscription { get; set; }
+    public List<AssetCategoryDto> Children { get; set; }
 }
 
 public class AssetCategoryCreateDto

@@ -106,7 +106,7 @@ public class GetListAllAssetRequestDto
     public AssetLinkSourceType? LinkSourceType { get; set; }
     public string? AssetAdscriptionKeys { get; set; }
     public List<DynamicCondition>? Conditions { get; set; }
-    public List<SearchExtendPropertyInput>? ExtendProperties { get; set; }
+    public List<SearchExtendPropertyInput>? ExtendProperties { get; set; } = new();
 }
 
 public class GetAssetRequestDto : GetListAllAssetRequestDto, IPagedResultRequest

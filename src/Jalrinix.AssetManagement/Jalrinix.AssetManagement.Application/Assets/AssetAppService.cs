@@ -169,7 +169,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
             //资产分类,匹配依据为资产分类的编码
             if (!item.CategoryCode.IsNullOrWhiteSpace())
             {
-                var assetCategory = assetCategories.FirstOrDefault(assetCategory => assetCategory.Code == item.CategoryCode);
+                var assetCategory = assetCategories.FirstOrDefault(assetCategory => assetCategory.CategoryCode == item.CategoryCode);
                 if (assetCategory == null)
                 {
                     result.AddError($"第{i + start}行资产分类【{item.CategoryCode}】不存在！");

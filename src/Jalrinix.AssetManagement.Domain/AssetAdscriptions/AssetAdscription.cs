@@ -15,10 +15,6 @@ public class AssetAdscription : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public string Key { get; set; }
     public string? Description { get; set; }
     public List<AdscriptionExtraProperty> AssetExtraProperties { get; protected set; } = new();
-
-    public AssetAdscription() { }
-
-    public AssetAdscription(Guid id) : base(id) { }
 }
 
 public class AssetAdscriptionRelation : Entity
@@ -80,28 +76,14 @@ public class AssetAdscriptionRepository : MemoryDbRepository<AssetAdscription, G
 
     public override async Task<IQueryable<AssetAdscription>> GetQueryableAsync()
     {
-        var list = (await base.GetQueryableAsync()).ToList();
-        await FillConfigsAsync(list);
-        return list.AsQueryable();
-    }
-
-    public override async Task<AssetAdscription> InsertAsync(AssetAdscription entity, bool autoSave = false, CancellationToken cancellationToken = default)
-    {
-        await base.InsertAsync(entity, autoSave, cancellationToken);
-        await FillConfigsAsync([entity]);
-        return entity;
-    }
-
-    public override async Task<AssetAdscription> UpdateAsync(AssetAdscription entity, bool autoSave = false, CancellationToken cancellationToken = default)
-    {
-        await base.UpdateAsync(entity, autoSave, cancellationToken);
-        await FillConfigsAsync([entity]);
-        return entity;
+        var query = await base.GetQueryableAsync();
+        await FillConfigsAsync(query.ToList());
+        return query;
     }
 
     private async Task<IQueryable<AssetAdscription>> GetFilteredAsync(string? filter)
         => (await GetQueryableAsync()).Where(x => string.IsNullOrWhiteSpace(filter) || x.Name.Contains(filter) || x.Key.Contains(filter)
-                                                  || (x.Description != null && x.Description.Contains(filter)));
+                                                  || x.Description.Contains(filter));
 
     private async Task FillConfigsAsync(List<AssetAdscription> adscriptions)
     {
@@ -139,9 +121,6 @@ public class AdscriptionExtraPropertyRepository : MemoryDbRepository<Adscription
         }
         return entity;
     }
-
-    public override Task<AdscriptionExtraProperty> UpdateAsync(AdscriptionExtraProperty entity, bool autoSave = false, CancellationToken cancellationToken = default)
-        => Task.FromResult(entity);
 
     public override async Task DeleteAsync(AdscriptionExtraProperty entity, bool autoSave = false, CancellationToken cancellationToken = default)
     {

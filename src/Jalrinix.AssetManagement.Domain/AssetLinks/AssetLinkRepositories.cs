@@ -24,7 +24,7 @@ public interface IAssetLinkSourceManager
 public class AssetLinkRepository : MemoryDbRepository<AssetLink, Guid>, IAssetLinkRepository
 {
     public async Task<AssetLink?> FindAsync(Guid assetLinkSourceId, Guid assetId)
-        => (await WithDetailsAsync()).FirstOrDefault(x => x.AssetLinkSourceId == assetLinkSourceId && x.AssetId == assetId);
+        => (await GetQueryableAsync()).FirstOrDefault(x => x.AssetLinkSourceId == assetLinkSourceId && x.AssetId == assetId);
 
     public override async Task<IQueryable<AssetLink>> WithDetailsAsync()
     {

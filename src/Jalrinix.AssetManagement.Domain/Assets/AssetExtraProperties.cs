@@ -152,20 +152,19 @@ public interface IAssetExtraPropertyManager
 public class AssetExtraPropertyManager(IAssetExtraPropertyRepository repository, IAssetExtraPropertyConfigManager configManager)
     : DomainService, IAssetExtraPropertyManager
 {
-    public async Task<AssetExtraProperty> CreateAsync(Guid assetId, Dictionary<string, string> values, bool autoSave = false)
-    {
-        if (await repository.FirstOrDefaultAsync(x => x.AssetId == assetId) != null) return await UpdateAsync(assetId, values);
-        var row = new AssetExtraProperty(GuidGenerator.Create(), assetId);
-        await SetValuesAsync(row, values);
-        return await repository.InsertAsync(row, autoSave);
-    }
+    public Task<AssetExtraProperty> CreateAsync(Guid assetId, Dictionary<string, string> values, bool autoSave = false)
+        => SaveAsync(assetId, values, autoSave);
 
-    public async Task<AssetExtraProperty> UpdateAsync(Guid assetId, Dictionary<string, string> values)
+    public Task<AssetExtraProperty> UpdateAsync(Guid assetId, Dictionary<string, string> values) => SaveAsync(assetId, values, true);
+
+    // Both create the asset's row when it has none and update it otherwise.
+    private async Task<AssetExtraProperty> SaveAsync(Guid assetId, Dictionary<string, string> values, bool autoSave)
     {
         var row = await repository.FirstOrDefaultAsync(x => x.AssetId == assetId);
-        if (row == null) return await CreateAsync(assetId, values, true);
+        var isNew = row == null;
+        row ??= new AssetExtraProperty(GuidGenerator.Create(), assetId);
         await SetValuesAsync(row, values);
-        return await repository.UpdateAsync(row);
+        return isNew ? await repository.InsertAsync(row, autoSave) : await repository.UpdateAsync(row);
     }
 
     // Values of fields without an enabled config have no column and are not stored.

@@ -87,9 +87,9 @@ public class AssetRepository : MemoryDbRepository<Asset, Guid>, IAssetRepository
 
     public override async Task<IQueryable<Asset>> GetQueryableAsync()
     {
-        var assets = (await base.GetQueryableAsync()).ToList();
-        await FillNavigationsAsync(assets);
-        return assets.AsQueryable();
+        var query = await base.GetQueryableAsync();
+        await FillNavigationsAsync(query.ToList());
+        return query;
     }
 
     public override async Task<Asset> InsertAsync(Asset entity, bool autoSave = false, CancellationToken cancellationToken = default)

@@ -48,13 +48,6 @@ public class BorrowRecordRepository : MemoryDbRepository<BorrowRecord, Guid>, IB
 
 public class ReturnRecordRepository : MemoryDbRepository<ReturnRecord, Guid>, IReturnRecordRepository
 {
-    public override async Task<IQueryable<ReturnRecord>> WithDetailsAsync()
-    {
-        var list = (await GetQueryableAsync()).ToList();
-        var records = (await LazyServiceProvider.LazyGetRequiredService<IRepository<AssetBorrowReturnRecord, Guid>>().GetQueryableAsync()).ToList();
-        list.ForEach(b => b.AssetBorrowReturnRecords = records.Where(r => r.ReturnRecordId == b.Id).ToList());
-        return list.AsQueryable();
-    }
 }
 
 public class AssetBorrowReturnRecordRepository : MemoryDbRepository<AssetBorrowReturnRecord, Guid>, IAssetBorrowReturnRecordRepository
@@ -94,7 +87,7 @@ public class AssetBorrowReturnRecordRepository : MemoryDbRepository<AssetBorrowR
         var borrows = (await LazyServiceProvider.LazyGetRequiredService<IRepository<BorrowRecord, Guid>>().GetQueryableAsync()).ToList();
         var returns = (await LazyServiceProvider.LazyGetRequiredService<IRepository<ReturnRecord, Guid>>().GetQueryableAsync()).ToList();
         var now = LazyServiceProvider.LazyGetRequiredService<IClock>().Now;
-        return (from r in (await WithDetailsAsync()).ToList()
+        return (from r in (await GetQueryableAsync()).ToList()
                 join b in borrows on r.BorrowRecordId equals b.Id
                 join x in returns on r.ReturnRecordId equals x.Id into rs
                 from rr in rs.DefaultIfEmpty()

@@ -17,12 +17,11 @@ namespace DataPipeline.OrganizationUnits
 
         protected OrganizationUnit() { }
 
-        public OrganizationUnit(Guid id, string code, string displayName, Guid? parentId = null, Guid? tenantId = null) : base(id)
+        public OrganizationUnit(Guid id, string code, string displayName, Guid? parentId = null) : base(id)
         {
             Code = code;
             DisplayName = displayName;
             ParentId = parentId;
-            TenantId = tenantId;
         }
     }
 }

@@ -17,12 +17,11 @@ namespace DataPipeline.Users
 
         protected User() { }
 
-        public User(Guid id, string userName, string? name = null, string? surname = null, Guid? tenantId = null) : base(id)
+        public User(Guid id, string userName, string? name = null, string? surname = null) : base(id)
         {
             UserName = userName;
             Name = name;
             Surname = surname;
-            TenantId = tenantId;
         }
     }
 }

@@ -43,14 +43,13 @@ public class FileExtensionService
         }
         var columns = Enumerable.Range(firstCol, lastCol - firstCol + 1)
             .Select(c => (Col: c, Header: sheet.Cells[headerRow, c].Text.Trim()))
-            .Where(x => x.Header != "").ToList();
+            .Where(x => x.Header != "").Select(x => (x.Col, x.Header, Property: propertyOf(x.Header))).ToList();
         for (var row = headerRow + 1; row <= lastRow; row++)
         {
             var item = new T();
-            foreach (var (col, header) in columns)
+            foreach (var (col, header, property) in columns)
             {
                 var value = sheet.Cells[row, col].Value;
-                var property = propertyOf(header);
                 if (property != null)
                 {
                     try

@@ -17,13 +17,14 @@ public class Base64Dto
         var data = Base64.Contains("base64,") ? Base64[(Base64.IndexOf("base64,") + 7)..] : Base64;
         using var package = new ExcelPackage(new MemoryStream(Convert.FromBase64String(data)));
         var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite).ToList();
+        var names = properties.Select(p => p.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var extras = typeof(T).GetProperty("ExtraProperties");
         var itemType = extras?.PropertyType.GetGenericArguments().FirstOrDefault();
         var rows = FileExtensionService.ReadRows<T>(package.Workbook.Worksheets[0], 3, 1,
             h => properties.FirstOrDefault(p => FileExtensionService.IsSimple(p.PropertyType) && p.Name.Equals(h, StringComparison.OrdinalIgnoreCase)),
             (item, header, text) =>
             {
-                if (itemType == null || properties.Any(p => p.Name.Equals(header, StringComparison.OrdinalIgnoreCase))) return;
+                if (itemType == null || names.Contains(header)) return;
                 var extra = Activator.CreateInstance(itemType)!;
                 itemType.GetProperty("FieldName")!.SetValue(extra, header);
                 itemType.GetProperty("Value")!.SetValue(extra, text);

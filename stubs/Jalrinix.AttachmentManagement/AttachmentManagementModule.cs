@@ -2,17 +2,11 @@
 using AutoMapper;
 using Jalrinix.AttachmentManagement.Attachments;
 using Jalrinix.AttachmentManagement.PhotoAlbums;
-using Volo.Abp.AutoMapper;
 using Volo.Abp.Modularity;
 
 namespace Jalrinix.AttachmentManagement;
 
-[DependsOn(typeof(AbpAutoMapperModule))]
-public class AttachmentManagementModule : AbpModule
-{
-    public override void ConfigureServices(ServiceConfigurationContext context) =>
-        Configure<AbpAutoMapperOptions>(o => o.AddMaps<AttachmentManagementModule>(validate: true));
-}
+public class AttachmentManagementModule : AbpModule;
 
 public class AttachmentManagementAutoMapperProfile : Profile
 {

@@ -48,12 +48,5 @@ public class AttachmentManager(IRepository<Attachment, Guid> repository) : Domai
 {
     public Task<Attachment> FindByTokenAsync(string fileToken) => repository.GetAsync(x => x.FileToken == fileToken);
 
-    public async Task DeleteAsync(Guid id)
-    {
-        var attachment = await repository.FindAsync(id);
-        if (attachment != null)
-        {
-            await repository.DeleteAsync(attachment);
-        }
-    }
+    public Task DeleteAsync(Guid id) => repository.DeleteAsync(id);
 }

@@ -66,9 +66,9 @@ public class PhotoAlbumManager(IRepository<PhotoAlbum, Guid> albumRepository, IR
         if (album != null)
         {
             var ids = album.Photos.Select(x => x.AttachmentId).ToList();
-            var attachments = await attachmentRepository.GetListAsync(x => ids.Contains(x.Id));
-            album.Photos.RemoveAll(p => attachments.All(a => a.Id != p.AttachmentId));
-            album.Photos.ForEach(p => p.Attachment = attachments.First(a => a.Id == p.AttachmentId));
+            var attachments = (await attachmentRepository.GetListAsync(x => ids.Contains(x.Id))).ToDictionary(x => x.Id);
+            album.Photos.RemoveAll(p => !attachments.ContainsKey(p.AttachmentId));
+            album.Photos.ForEach(p => p.Attachment = attachments[p.AttachmentId]);
         }
         return album;
     }

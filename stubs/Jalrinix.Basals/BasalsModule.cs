@@ -7,12 +7,7 @@ using Volo.Abp.Modularity;
 
 namespace Jalrinix.Basals;
 
-[DependsOn(typeof(AbpAutoMapperModule))]
-public class BasalsModule : AbpModule
-{
-    public override void ConfigureServices(ServiceConfigurationContext context) =>
-        Configure<AbpAutoMapperOptions>(o => o.AddMaps<BasalsModule>(validate: true));
-}
+public class BasalsModule : AbpModule;
 
 public class BasalsAutoMapperProfile : Profile
 {

@@ -19,14 +19,13 @@ public class BaseData : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
     protected BaseData() { }
 
-    public BaseData(Guid id, string category, string code, string name, string fullName, Guid? parentId = null, Guid? tenantId = null) : base(id)
+    public BaseData(Guid id, string category, string code, string name, string fullName, Guid? parentId = null) : base(id)
     {
         Category = category;
         Code = code;
         Name = name;
         FullName = fullName;
         ParentId = parentId;
-        TenantId = tenantId;
     }
 }
 

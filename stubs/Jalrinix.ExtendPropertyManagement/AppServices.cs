@@ -9,11 +9,9 @@ namespace Jalrinix.ExtendPropertyManagement.ExtendProperties;
 
 public interface IExtendPropertyAppService : IApplicationService
 {
-    Task<ExtendPropertyDto> GetAsync(Guid id);
     Task<PagedResultDto<ExtendPropertyDto>> GetListAsync(GetExtendPropertyRequestDto input);
     Task<ExtendPropertyDto> CreateAsync(CreateUpdateExtendPropertyDto input);
     Task<ExtendPropertyDto> UpdateAsync(Guid id, CreateUpdateExtendPropertyDto input);
-    Task DeleteAsync(Guid id);
 }
 
 public interface IExtendPropertyTemplateAppService : IApplicationService
@@ -22,19 +20,15 @@ public interface IExtendPropertyTemplateAppService : IApplicationService
     Task<PagedResultDto<ExtendPropertyTemplateDto>> GetListAsync(GetExtendPropertyTemplateInput input);
     Task<ExtendPropertyTemplateDto> CreateAsync(CreateExtendPropertyTemplateDto input);
     Task<ExtendPropertyTemplateDto> UpdateAsync(Guid id, UpdateExtendPropertyTemplateDto input);
-    Task DeleteAsync(Guid id);
 }
 
 public class ExtendPropertyAppService(IExtendPropertyRepository repository) : ApplicationService, IExtendPropertyAppService
 {
-    public async Task<ExtendPropertyDto> GetAsync(Guid id) => ToDto(await repository.GetAsync(id));
-
     public async Task<PagedResultDto<ExtendPropertyDto>> GetListAsync(GetExtendPropertyRequestDto input)
     {
         var query = (await repository.GetQueryableAsync())
             .Where(x => string.IsNullOrEmpty(input.EntityTypeName) || x.EntityTypeName == input.EntityTypeName)
-            .Where(x => string.IsNullOrEmpty(input.EntityId) ? string.IsNullOrEmpty(x.EntityId) : x.EntityId == input.EntityId)
-            .Where(x => string.IsNullOrEmpty(input.Filter) || x.FieldName.Contains(input.Filter) || (x.DisplayName != null && x.DisplayName.Contains(input.Filter)));
+            .Where(x => string.IsNullOrEmpty(input.EntityId) ? string.IsNullOrEmpty(x.EntityId) : x.EntityId == input.EntityId);
         var items = query.OrderBy(string.IsNullOrWhiteSpace(input.Sorting) ? "Sort, FieldName" : input.Sorting)
             .Skip(input.SkipCount).Take(input.MaxResultCount).ToList();
         return new PagedResultDto<ExtendPropertyDto>(query.Count(), items.Select(ToDto).ToList());
@@ -45,8 +39,6 @@ public class ExtendPropertyAppService(IExtendPropertyRepository repository) : Ap
 
     public async Task<ExtendPropertyDto> UpdateAsync(Guid id, CreateUpdateExtendPropertyDto input) =>
         ToDto(await repository.UpdateAsync(ObjectMapper.Map(input, await repository.GetAsync(id))));
-
-    public Task DeleteAsync(Guid id) => repository.DeleteAsync(id);
 
     private ExtendPropertyDto ToDto(ExtendProperty entity) => ObjectMapper.Map<ExtendProperty, ExtendPropertyDto>(entity);
 }
@@ -70,8 +62,6 @@ public class ExtendPropertyTemplateAppService(IRepository<ExtendPropertyTemplate
 
     public async Task<ExtendPropertyTemplateDto> UpdateAsync(Guid id, UpdateExtendPropertyTemplateDto input) =>
         ToDto(await repository.UpdateAsync(ObjectMapper.Map(input, await repository.GetAsync(id))));
-
-    public Task DeleteAsync(Guid id) => repository.DeleteAsync(id);
 
     private ExtendPropertyTemplateDto ToDto(ExtendPropertyTemplate entity) => ObjectMapper.Map<ExtendPropertyTemplate, ExtendPropertyTemplateDto>(entity);
 }

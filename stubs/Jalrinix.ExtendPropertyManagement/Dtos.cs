@@ -44,7 +44,6 @@ public class GetExtendPropertyRequestDto : PagedAndSortedResultRequestDto
 {
     public string? EntityTypeName { get; set; }
     public string? EntityId { get; set; }
-    public string? Filter { get; set; }
 }
 
 public class ExtendPropertyTemplateDto : EntityDto<Guid>

@@ -7,6 +7,7 @@ using Volo.Abp.Modularity;
 
 namespace Jalrinix.ExtendPropertyManagement;
 
+// Adds the maps of every stand-in module: they all live in this one assembly.
 [DependsOn(typeof(AbpAutoMapperModule))]
 public class ExtendPropertyManagementApplicationModule : AbpModule
 {

@@ -1,4 +1,4 @@
-// Stand-in for Volo.Abp (AbpApplicationFactory): loads the modules, registers the services, initializes the modules.
+// Stand-in for Volo.Abp (AbpApplicationFactory): loads the modules, registers the services, builds the object mapper on initialization.
 using System.Reflection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,43 +11,21 @@ using Volo.Abp.ObjectMapping;
 
 namespace Volo.Abp;
 
-public class ApplicationInitializationContext(IServiceProvider serviceProvider)
-{
-    public IServiceProvider ServiceProvider { get; } = serviceProvider;
-}
-
-public class AbpConfigurationBuilderOptions
-{
-    public string? BasePath { get; set; }
-    public string FileName { get; set; } = "appsettings";
-}
-
-public class AbpApplicationCreationOptions(IServiceCollection services)
-{
-    public IServiceCollection Services { get; } = services;
-    public AbpConfigurationBuilderOptions Configuration { get; } = new();
-}
-
 public interface IAbpApplicationWithInternalServiceProvider : IDisposable
 {
     IServiceProvider ServiceProvider { get; }
     void Initialize();
     Task InitializeAsync();
-    void Shutdown();
 }
 
 public static class AbpApplicationFactory
 {
-    public static IAbpApplicationWithInternalServiceProvider Create<TStartupModule>(Action<AbpApplicationCreationOptions>? optionsAction = null)
-        where TStartupModule : AbpModule
+    public static IAbpApplicationWithInternalServiceProvider Create<TStartupModule>() where TStartupModule : AbpModule
     {
-        var options = new AbpApplicationCreationOptions(new ServiceCollection());
-        optionsAction?.Invoke(options);
-        var services = options.Services;
-        if (services.GetConfigurationOrNull() == null) services.AddSingleton(BuildConfiguration(options.Configuration));
+        var services = new ServiceCollection();
+        services.AddSingleton(BuildConfiguration());
         services.AddLogging().AddOptions();
-        services.AddTransient(typeof(IReadOnlyRepository<>), typeof(MemoryDbRepository<>)).AddTransient(typeof(IRepository<>), typeof(MemoryDbRepository<>));
-        services.AddTransient(typeof(IReadOnlyRepository<,>), typeof(MemoryDbRepository<,>)).AddTransient(typeof(IRepository<,>), typeof(MemoryDbRepository<,>));
+        services.AddTransient(typeof(IRepository<>), typeof(MemoryDbRepository<>)).AddTransient(typeof(IRepository<,>), typeof(MemoryDbRepository<,>));
         services.AddTransient(typeof(IStringLocalizer<>), typeof(StringLocalizer<>));
         var assemblies = new HashSet<Assembly> { typeof(AbpApplicationFactory).Assembly };
         ConventionalRegistrar.AddAssembly(services, typeof(AbpApplicationFactory).Assembly);
@@ -62,17 +40,13 @@ public static class AbpApplicationFactory
             if (assemblies.Add(module.GetType().Assembly)) ConventionalRegistrar.AddAssembly(services, module.GetType().Assembly);
             module.ConfigureServices(context);
         }
-        modules.ForEach(m => m.PostConfigureServices(context));
-        modules.ForEach(m => m.ConfigurationContext = null);
-        return new AbpApplication(services.BuildServiceProvider(), modules);
+        return new AbpApplication(services.BuildServiceProvider());
     }
 
-    private static IConfiguration BuildConfiguration(AbpConfigurationBuilderOptions options)
+    private static IConfiguration BuildConfiguration()
     {
-        var file = options.FileName + ".json";
-        var basePath = options.BasePath ?? Directory.GetCurrentDirectory();
-        if (options.BasePath == null && !File.Exists(Path.Combine(basePath, file))) basePath = AppContext.BaseDirectory;
-        return new ConfigurationBuilder().SetBasePath(basePath).AddJsonFile(file, optional: true).AddEnvironmentVariables().Build();
+        var basePath = File.Exists("appsettings.json") ? Directory.GetCurrentDirectory() : AppContext.BaseDirectory;
+        return new ConfigurationBuilder().SetBasePath(basePath).AddJsonFile("appsettings.json", optional: true).AddEnvironmentVariables().Build();
     }
 
     private static void LoadModules(Type moduleType, List<AbpModule> modules, HashSet<Type> visited)
@@ -82,18 +56,16 @@ public static class AbpApplicationFactory
         modules.Add((AbpModule)Activator.CreateInstance(moduleType)!);
     }
 
-    private sealed class AbpApplication(ServiceProvider root, List<AbpModule> modules) : IAbpApplicationWithInternalServiceProvider
+    private sealed class AbpApplication(ServiceProvider root) : IAbpApplicationWithInternalServiceProvider
     {
         private readonly IServiceScope _scope = root.CreateScope();
         public IServiceProvider ServiceProvider => _scope.ServiceProvider;
-        public void Initialize() => InitializeAsync().GetAwaiter().GetResult();
-        public void Shutdown() { }
+        public void Initialize() => ServiceProvider.GetService<IObjectMapper>();
 
-        public async Task InitializeAsync()
+        public Task InitializeAsync()
         {
-            ServiceProvider.GetService<IObjectMapper>();
-            var context = new ApplicationInitializationContext(ServiceProvider);
-            foreach (var module in modules) await module.OnApplicationInitializationAsync(context);
+            Initialize();
+            return Task.CompletedTask;
         }
 
         public void Dispose()

@@ -18,20 +18,14 @@ namespace Volo.Abp.Users
 {
     public interface ICurrentUser
     {
-        bool IsAuthenticated { get; }
         Guid? Id { get; }
-        string? UserName { get; }
-        string? Name { get; }
         Guid? TenantId { get; }
     }
 
     public class ConfigurationCurrentUser(IConfiguration configuration) : ICurrentUser, ISingletonDependency
     {
         private readonly IConfigurationSection _section = configuration.GetSection("CurrentUser");
-        public bool IsAuthenticated => Id.HasValue;
         public Guid? Id => Guid.TryParse(_section["Id"], out var id) ? id : null;
-        public string? UserName => _section["UserName"];
-        public string? Name => _section["Name"];
         public Guid? TenantId => Guid.TryParse(_section["TenantId"], out var id) ? id : null;
     }
 
@@ -45,23 +39,19 @@ namespace Volo.Abp.MultiTenancy
 {
     public interface ICurrentTenant
     {
-        bool IsAvailable { get; }
         Guid? Id { get; }
-        string? Name { get; }
-        IDisposable Change(Guid? id, string? name = null);
+        IDisposable Change(Guid? id);
     }
 
     public class CurrentTenant(Users.ICurrentUser currentUser) : ICurrentTenant, ISingletonDependency
     {
-        private readonly AsyncLocal<Tuple<Guid?, string?>?> _current = new();
-        public bool IsAvailable => Id.HasValue;
+        private readonly AsyncLocal<Tuple<Guid?>?> _current = new();
         public Guid? Id => _current.Value is { } changed ? changed.Item1 : currentUser.TenantId;
-        public string? Name => _current.Value?.Item2;
 
-        public IDisposable Change(Guid? id, string? name = null)
+        public IDisposable Change(Guid? id)
         {
             var parent = _current.Value;
-            _current.Value = Tuple.Create(id, name);
+            _current.Value = Tuple.Create(id);
             return new DisposeAction(() => _current.Value = parent);
         }
     }
@@ -69,20 +59,17 @@ namespace Volo.Abp.MultiTenancy
 
 namespace Volo.Abp.Uow
 {
-    public interface IUnitOfWork { Task SaveChangesAsync(CancellationToken cancellationToken = default); }
-    public interface IUnitOfWorkManager { IUnitOfWork? Current { get; } }
+    public interface IUnitOfWork { Task SaveChangesAsync(); }
 
-    public class UnitOfWorkManager : IUnitOfWorkManager, IUnitOfWork, ISingletonDependency
+    public class UnitOfWork : IUnitOfWork, ISingletonDependency
     {
-        public IUnitOfWork? Current => this;
-        public Task SaveChangesAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task SaveChangesAsync() => Task.CompletedTask;
     }
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface | AttributeTargets.Method)]
     public class UnitOfWorkAttribute : Attribute
     {
         public UnitOfWorkAttribute() { }
-        public UnitOfWorkAttribute(bool isTransactional) { }
         public UnitOfWorkAttribute(bool isTransactional, System.Data.IsolationLevel isolationLevel, int timeout) { }
     }
 }
@@ -91,13 +78,11 @@ namespace Volo.Abp.Linq
 {
     public interface IAsyncQueryableExecuter
     {
-        Task<List<T>> ToListAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-        Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
+        Task<List<T>> ToListAsync<T>(IQueryable<T> queryable);
     }
 
     public class AsyncQueryableExecuter : IAsyncQueryableExecuter, ISingletonDependency
     {
-        public Task<List<T>> ToListAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) => Task.FromResult(queryable.ToList());
-        public Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) => Task.FromResult(queryable.Count());
+        public Task<List<T>> ToListAsync<T>(IQueryable<T> queryable) => Task.FromResult(queryable.ToList());
     }
 }

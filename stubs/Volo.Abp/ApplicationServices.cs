@@ -2,7 +2,6 @@
 using System.Linq.Dynamic.Core;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Auditing;
 using Volo.Abp.DependencyInjection;
@@ -32,16 +31,12 @@ public interface ICrudAppService<TEntityDto, in TKey, in TGetListInput, in TCrea
 public interface ICrudAppService<TEntityDto, in TKey, in TGetListInput, in TCreateUpdateInput>
     : ICrudAppService<TEntityDto, TKey, TGetListInput, TCreateUpdateInput, TCreateUpdateInput>;
 
-public interface ICrudAppService<TEntityDto, in TKey, in TGetListInput>
-    : ICrudAppService<TEntityDto, TKey, TGetListInput, TEntityDto, TEntityDto>;
-
 public abstract class ApplicationService : IApplicationService
 {
     private IStringLocalizer? _localizer;
-    private Type? _localizationResource;
 
     public IAbpLazyServiceProvider LazyServiceProvider { get; set; } = default!;
-    protected Type? LocalizationResource { get => _localizationResource; set { _localizationResource = value; _localizer = null; } }
+    protected Type? LocalizationResource { get; set; }
     protected Type? ObjectMapperContext { get; set; }
 
     protected IStringLocalizer L => _localizer ??= LazyServiceProvider.LazyGetRequiredService<IStringLocalizerFactory>().Create(LocalizationResource ?? GetType());
@@ -51,8 +46,8 @@ public abstract class ApplicationService : IApplicationService
     protected ICurrentUser CurrentUser => LazyServiceProvider.LazyGetRequiredService<ICurrentUser>();
     protected IClock Clock => LazyServiceProvider.LazyGetRequiredService<IClock>();
     protected IAsyncQueryableExecuter AsyncExecuter => LazyServiceProvider.LazyGetRequiredService<IAsyncQueryableExecuter>();
-    protected IUnitOfWork? CurrentUnitOfWork => LazyServiceProvider.LazyGetService<IUnitOfWorkManager>()?.Current;
-    protected ILogger Logger => LazyServiceProvider.LazyGetService<ILoggerFactory>()?.CreateLogger(GetType().FullName!) ?? NullLogger.Instance;
+    protected IUnitOfWork? CurrentUnitOfWork => LazyServiceProvider.LazyGetRequiredService<IUnitOfWork>();
+    protected ILogger Logger => LazyServiceProvider.LazyGetRequiredService<ILoggerFactory>().CreateLogger(GetType().FullName!);
 }
 
 public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, TCreateInput, TUpdateInput>
@@ -74,14 +69,13 @@ public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, T
     public virtual async Task<PagedResultDto<TEntityDto>> GetListAsync(TGetListInput input)
     {
         var query = await CreateFilteredQueryAsync(input);
-        var totalCount = await AsyncExecuter.CountAsync(query);
+        var totalCount = query.Count();
         if (totalCount == 0) return new PagedResultDto<TEntityDto>(0, new List<TEntityDto>());
         query = input is ISortedResultRequest { Sorting: { } sorting } && !string.IsNullOrWhiteSpace(sorting) ? query.OrderBy(sorting)
-            : typeof(IHasCreationTime).IsAssignableFrom(typeof(TEntity)) ? query.OrderByDescending(e => ((IHasCreationTime)e).CreationTime)
+            : typeof(ICreationAuditedObject).IsAssignableFrom(typeof(TEntity)) ? query.OrderByDescending(e => ((ICreationAuditedObject)e).CreationTime)
             : query.OrderByDescending(e => e.Id);
-        if (input is IPagedResultRequest paged) query = query.Skip(paged.SkipCount);
-        if (input is ILimitedResultRequest limited) query = query.Take(limited.MaxResultCount);
-        return new PagedResultDto<TEntityDto>(totalCount, await MapToGetListOutputDtosAsync(await AsyncExecuter.ToListAsync(query)));
+        if (input is IPagedResultRequest paged) query = query.Skip(paged.SkipCount).Take(paged.MaxResultCount);
+        return new PagedResultDto<TEntityDto>(totalCount, await MapToGetListOutputDtosAsync(query.ToList()));
     }
 
     public virtual async Task<TEntityDto> CreateAsync(TCreateInput input)
@@ -132,18 +126,4 @@ public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, T
         ObjectMapper.Map(updateInput, entity);
         return Task.CompletedTask;
     }
-}
-
-public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, TCreateInput>
-    : CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, TCreateInput, TCreateInput>
-    where TEntity : class, IEntity<TKey>
-{
-    protected CrudAppService(IRepository<TEntity, TKey> repository) : base(repository) { }
-}
-
-public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput>
-    : CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, TEntityDto, TEntityDto>
-    where TEntity : class, IEntity<TKey>
-{
-    protected CrudAppService(IRepository<TEntity, TKey> repository) : base(repository) { }
 }

@@ -3,15 +3,9 @@ using Volo.Abp.Data;
 
 namespace Volo.Abp.Auditing
 {
-    public interface IHasCreationTime { DateTime CreationTime { get; } }
-    public interface IMayHaveCreator { Guid? CreatorId { get; } }
-    public interface IHasModificationTime { DateTime? LastModificationTime { get; } }
-    public interface IModificationAuditedObject : IHasModificationTime { Guid? LastModifierId { get; } }
-    public interface IHasDeletionTime : ISoftDelete { DateTime? DeletionTime { get; } }
-    public interface IDeletionAuditedObject : IHasDeletionTime { Guid? DeleterId { get; } }
-    public interface ICreationAuditedObject : IHasCreationTime, IMayHaveCreator { }
-    public interface IAuditedObject : ICreationAuditedObject, IModificationAuditedObject { }
-    public interface IFullAuditedObject : IAuditedObject, IDeletionAuditedObject { }
+    public interface ICreationAuditedObject { DateTime CreationTime { get; } Guid? CreatorId { get; } }
+    public interface IModificationAuditedObject { DateTime? LastModificationTime { get; } Guid? LastModifierId { get; } }
+    public interface IDeletionAuditedObject : ISoftDelete { DateTime? DeletionTime { get; } Guid? DeleterId { get; } }
 }
 
 namespace Volo.Abp.MultiTenancy
@@ -29,16 +23,10 @@ namespace Volo.Abp.ObjectExtending
 
 namespace Volo.Abp.Domain.Entities.Events.Distributed
 {
-    public abstract class EtoBase
+    public class EntityEto
     {
         public Dictionary<string, string> Properties { get; } = new();
-    }
-
-    public class EntityEto : EtoBase
-    {
         public string EntityType { get; set; } = default!;
         public string KeysAsString { get; set; } = default!;
-        public EntityEto() { }
-        public EntityEto(string entityType, string keysAsString) { EntityType = entityType; KeysAsString = keysAsString; }
     }
 }

@@ -6,36 +6,32 @@ using Volo.Abp.DependencyInjection;
 
 namespace Volo.Abp.BackgroundJobs;
 
-public enum BackgroundJobPriority : byte { Low = 5, BelowNormal = 10, Normal = 15, AboveNormal = 20, High = 25 }
+public enum BackgroundJobPriority { Normal }
 
-public interface IBackgroundJob<in TArgs> { void Execute(TArgs args); }
 public interface IAsyncBackgroundJob<in TArgs> { Task ExecuteAsync(TArgs args); }
 
 public abstract class AsyncBackgroundJob<TArgs> : IAsyncBackgroundJob<TArgs>
 {
-    public IAbpLazyServiceProvider LazyServiceProvider { get; set; } = default!;
     public ILogger<AsyncBackgroundJob<TArgs>> Logger { get; set; } = NullLogger<AsyncBackgroundJob<TArgs>>.Instance;
     public abstract Task ExecuteAsync(TArgs args);
 }
 
 public interface IBackgroundJobManager
 {
-    Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null);
+    Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal);
 }
 
 public class InProcessBackgroundJobManager(IServiceScopeFactory scopeFactory, ILogger<InProcessBackgroundJobManager> logger) : IBackgroundJobManager, ITransientDependency
 {
-    public async Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null)
+    public async Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal)
     {
         var jobId = Guid.NewGuid().ToString();
         using var scope = scopeFactory.CreateScope();
-        var asyncJob = scope.ServiceProvider.GetService<IAsyncBackgroundJob<TArgs>>();
-        var job = asyncJob == null ? scope.ServiceProvider.GetService<IBackgroundJob<TArgs>>() : null;
-        if (asyncJob == null && job == null) throw new AbpException($"No background job is registered for {typeof(TArgs).FullName}.");
+        var job = scope.ServiceProvider.GetService<IAsyncBackgroundJob<TArgs>>()
+            ?? throw new AbpException($"No background job is registered for {typeof(TArgs).FullName}.");
         try
         {
-            if (asyncJob != null) await asyncJob.ExecuteAsync(args);
-            else job!.Execute(args);
+            await job.ExecuteAsync(args);
         }
         catch (Exception ex)
         {

@@ -5,12 +5,10 @@ namespace Volo.Abp;
 
 public class AbpException(string? message = null, Exception? innerException = null) : Exception(message, innerException);
 
-public class UserFriendlyException(string message, string? code = null, string? details = null, Exception? innerException = null, LogLevel logLevel = LogLevel.Warning)
-    : AbpException(message, innerException)
+public class UserFriendlyException : AbpException
 {
-    public string? Code { get; set; } = code;
-    public string? Details { get; set; } = details;
-    public LogLevel LogLevel { get; set; } = logLevel;
+    public UserFriendlyException(string message, string? code = null, string? details = null, Exception? innerException = null, LogLevel logLevel = LogLevel.Warning)
+        : base(message, innerException) { }
 }
 
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface | AttributeTargets.Method, AllowMultiple = true)]
@@ -19,19 +17,13 @@ public class RemoteServiceAttribute(bool isEnabled = true) : Attribute
     public bool IsEnabled { get; set; } = isEnabled;
 }
 
-public class NameValue<T>
+public class NameValue<T>(string name, T value)
 {
-    public string Name { get; set; } = default!;
-    public T Value { get; set; } = default!;
-    public NameValue() { }
-    public NameValue(string name, T value) { Name = name; Value = value; }
+    public string Name { get; set; } = name;
+    public T Value { get; set; } = value;
 }
 
-public class NameValue : NameValue<string>
-{
-    public NameValue() { }
-    public NameValue(string name, string value) : base(name, value) { }
-}
+public class NameValue(string name, string value) : NameValue<string>(name, value);
 
 public interface ISoftDelete
 {

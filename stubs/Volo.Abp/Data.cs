@@ -15,7 +15,7 @@ public interface IHasExtraProperties
 
 public static class HasExtraPropertiesExtensions
 {
-    public static TSource SetProperty<TSource>(this TSource source, string name, object? value, bool validate = true) where TSource : IHasExtraProperties
+    public static TSource SetProperty<TSource>(this TSource source, string name, object? value) where TSource : IHasExtraProperties
     {
         source.ExtraProperties[name] = value;
         return source;

@@ -26,12 +26,6 @@ public abstract class Entity<TKey> : Entity, IEntity<TKey>
     public override object?[] GetKeys() => [Id];
 }
 
-public abstract class AggregateRoot : Entity, IHasExtraProperties
-{
-    public virtual ExtraPropertyDictionary ExtraProperties { get; protected set; } = new();
-    public virtual string ConcurrencyStamp { get; set; } = Guid.NewGuid().ToString("N");
-}
-
 public abstract class AggregateRoot<TKey> : Entity<TKey>, IHasExtraProperties
 {
     public virtual ExtraPropertyDictionary ExtraProperties { get; protected set; } = new();
@@ -41,8 +35,4 @@ public abstract class AggregateRoot<TKey> : Entity<TKey>, IHasExtraProperties
 }
 
 public class EntityNotFoundException(Type entityType, object? id = null)
-    : AbpException($"There is no such an entity. Entity type: {entityType.FullName}, id: {id}")
-{
-    public Type EntityType { get; } = entityType;
-    public object? Id { get; } = id;
-}
+    : AbpException($"There is no such an entity. Entity type: {entityType.FullName}, id: {id}");

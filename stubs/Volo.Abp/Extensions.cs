@@ -49,10 +49,7 @@ namespace Microsoft.Extensions.DependencyInjection
 {
     public static class AbpServiceCollectionExtensions
     {
-        public static Configuration.IConfiguration? GetConfigurationOrNull(this IServiceCollection services)
-            => services.LastOrDefault(d => d.ServiceType == typeof(Configuration.IConfiguration))?.ImplementationInstance as Configuration.IConfiguration;
-
         public static Configuration.IConfiguration GetConfiguration(this IServiceCollection services)
-            => services.GetConfigurationOrNull() ?? throw new Volo.Abp.AbpException("IConfiguration is not registered.");
+            => (Configuration.IConfiguration)services.Last(d => d.ServiceType == typeof(Configuration.IConfiguration)).ImplementationInstance!;
     }
 }

@@ -12,7 +12,6 @@ namespace Volo.Abp.Http
     {
         public string? Code { get; set; }
         public string? Message { get; set; }
-        public string? Details { get; set; }
     }
 
     public class RemoteServiceErrorResponse

@@ -28,7 +28,7 @@ public class LocalizationResource(Type resourceType, string? defaultCultureName)
             return JsonSerializer.Deserialize<JsonFile>(stream, new JsonSerializerOptions(JsonSerializerDefaults.Web) { ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true })!;
         }).ToList();
         var file = files.FirstOrDefault(f => string.Equals(f.Culture, defaultCultureName, StringComparison.OrdinalIgnoreCase)) ?? files.FirstOrDefault();
-        Texts = new(Texts.Concat(file?.Texts ?? new()).DistinctBy(t => t.Key));
+        Texts = file?.Texts ?? new();
         return this;
     }
 

@@ -24,8 +24,9 @@ public class MemoryDbRepository<TEntity> : IRepository<TEntity> where TEntity : 
     public MemoryDbRepository() { }
     public MemoryDbRepository(IAbpLazyServiceProvider lazyServiceProvider) { LazyServiceProvider = lazyServiceProvider; }
 
+    private List<TEntity>? _collection;
     public IAbpLazyServiceProvider LazyServiceProvider { get; set; } = default!;
-    protected List<TEntity> Collection => LazyServiceProvider.LazyGetRequiredService<MemoryDatabase>().Collection<TEntity>();
+    protected List<TEntity> Collection => _collection ??= LazyServiceProvider.LazyGetRequiredService<MemoryDatabase>().Collection<TEntity>();
     protected IDataFilter DataFilter => LazyServiceProvider.LazyGetRequiredService<IDataFilter>();
     protected ICurrentTenant CurrentTenant => LazyServiceProvider.LazyGetRequiredService<ICurrentTenant>();
     protected IGuidGenerator GuidGenerator => LazyServiceProvider.LazyGetRequiredService<IGuidGenerator>();
@@ -68,16 +69,19 @@ public class MemoryDbRepository<TEntity> : IRepository<TEntity> where TEntity : 
     {
         if (entity is IEntity<Guid> { Id: var id } && id == Guid.Empty) EntityHelper.Set(entity, "Id", GuidGenerator.Create());
         if (entity is IMultiTenant { TenantId: null } && CurrentTenant.Id != null) EntityHelper.Set(entity, "TenantId", CurrentTenant.Id);
-        if (entity is IHasCreationTime { CreationTime: var time } && time == default) EntityHelper.Set(entity, "CreationTime", Now);
-        if (entity is IMayHaveCreator { CreatorId: null }) EntityHelper.Set(entity, "CreatorId", UserId);
+        if (entity is ICreationAuditedObject { CreationTime: var time } && time == default) EntityHelper.Set(entity, "CreationTime", Now);
+        if (entity is ICreationAuditedObject { CreatorId: null }) EntityHelper.Set(entity, "CreatorId", UserId);
         lock (Collection) Collection.Add(entity);
         return Task.FromResult(entity);
     }
 
     public virtual Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
     {
-        if (entity is IHasModificationTime) EntityHelper.Set(entity, "LastModificationTime", (DateTime?)Now);
-        if (entity is IModificationAuditedObject) EntityHelper.Set(entity, "LastModifierId", UserId);
+        if (entity is IModificationAuditedObject)
+        {
+            EntityHelper.Set(entity, "LastModificationTime", (DateTime?)Now);
+            EntityHelper.Set(entity, "LastModifierId", UserId);
+        }
         lock (Collection)
         {
             var index = IndexOf(entity);
@@ -97,8 +101,11 @@ public class MemoryDbRepository<TEntity> : IRepository<TEntity> where TEntity : 
             else
             {
                 EntityHelper.Set(stored, "IsDeleted", true);
-                if (stored is IHasDeletionTime) EntityHelper.Set(stored, "DeletionTime", (DateTime?)Now);
-                if (stored is IDeletionAuditedObject) EntityHelper.Set(stored, "DeleterId", UserId);
+                if (stored is IDeletionAuditedObject)
+                {
+                    EntityHelper.Set(stored, "DeletionTime", (DateTime?)Now);
+                    EntityHelper.Set(stored, "DeleterId", UserId);
+                }
             }
         }
         return Task.CompletedTask;

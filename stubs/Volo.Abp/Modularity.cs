@@ -17,33 +17,20 @@ namespace Volo.Abp.Modularity
 
     public abstract class AbpModule
     {
-        internal ServiceConfigurationContext? ConfigurationContext { get; set; }
-        protected ServiceConfigurationContext ServiceConfigurationContext => ConfigurationContext ?? throw new AbpException("Only available while configuring services.");
+        internal ServiceConfigurationContext ConfigurationContext { get; set; } = default!;
 
         public virtual void PreConfigureServices(ServiceConfigurationContext context) { }
         public virtual void ConfigureServices(ServiceConfigurationContext context) { }
-        public virtual void PostConfigureServices(ServiceConfigurationContext context) { }
-        public virtual void OnApplicationInitialization(ApplicationInitializationContext context) { }
-        public virtual Task OnApplicationInitializationAsync(ApplicationInitializationContext context)
-        {
-            OnApplicationInitialization(context);
-            return Task.CompletedTask;
-        }
 
         protected void Configure<TOptions>(Action<TOptions> configureOptions) where TOptions : class
-            => ServiceConfigurationContext.Services.Configure(configureOptions);
+            => ConfigurationContext.Services.Configure(configureOptions);
 
         protected void Configure<TOptions>(IConfiguration configuration) where TOptions : class
-            => ServiceConfigurationContext.Services.Configure<TOptions>(configuration);
+            => ConfigurationContext.Services.Configure<TOptions>(configuration);
     }
 }
 
 namespace Volo.Abp.Domain { public class AbpDddDomainModule : Modularity.AbpModule; }
-namespace Volo.Abp.Application
-{
-    public class AbpDddApplicationContractsModule : Modularity.AbpModule;
-    [Modularity.DependsOn(typeof(Domain.AbpDddDomainModule), typeof(AbpDddApplicationContractsModule))]
-    public class AbpDddApplicationModule : Modularity.AbpModule;
-}
+namespace Volo.Abp.Application { public class AbpDddApplicationModule : Modularity.AbpModule; }
 namespace Volo.Abp.AutoMapper { public class AbpAutoMapperModule : Modularity.AbpModule; }
 namespace Volo.Abp.Http { public class AbpHttpAbstractionsModule : Modularity.AbpModule; }

@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using Volo.Abp.AutoMapper;
-using Volo.Abp.DependencyInjection;
 using Volo.Abp.ObjectMapping;
 
 namespace Volo.Abp.ObjectMapping
@@ -26,7 +25,7 @@ namespace Volo.Abp.AutoMapper
         public void AddMaps<TModule>(bool validate = false) => Assemblies[typeof(TModule).Assembly] = validate || Assemblies.GetValueOrDefault(typeof(TModule).Assembly);
     }
 
-    public class AutoMapperObjectMapper : IObjectMapper, ISingletonDependency
+    public class AutoMapperObjectMapper : IObjectMapper
     {
         private readonly IMapper _mapper;
 

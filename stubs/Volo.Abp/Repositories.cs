@@ -6,7 +6,7 @@ namespace Volo.Abp.Domain.Repositories;
 
 public interface IRepository { }
 
-public interface IReadOnlyRepository<TEntity> : IRepository where TEntity : class, IEntity
+public interface IRepository<TEntity> : IRepository where TEntity : class, IEntity
 {
     Task<IQueryable<TEntity>> GetQueryableAsync();
     Task<IQueryable<TEntity>> WithDetailsAsync();
@@ -18,10 +18,6 @@ public interface IReadOnlyRepository<TEntity> : IRepository where TEntity : clas
     Task<TEntity?> FirstOrDefaultAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default);
     Task<TEntity?> FindAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default);
     Task<TEntity> GetAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default);
-}
-
-public interface IRepository<TEntity> : IReadOnlyRepository<TEntity> where TEntity : class, IEntity
-{
     Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
     Task InsertManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default);
     Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
@@ -31,13 +27,9 @@ public interface IRepository<TEntity> : IReadOnlyRepository<TEntity> where TEnti
     Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default);
 }
 
-public interface IReadOnlyRepository<TEntity, TKey> : IReadOnlyRepository<TEntity> where TEntity : class, IEntity<TKey>
+public interface IRepository<TEntity, TKey> : IRepository<TEntity> where TEntity : class, IEntity<TKey>
 {
     Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default);
     Task<TEntity?> FindAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default);
-}
-
-public interface IRepository<TEntity, TKey> : IReadOnlyRepository<TEntity, TKey>, IRepository<TEntity> where TEntity : class, IEntity<TKey>
-{
     Task DeleteAsync(TKey id, bool autoSave = false, CancellationToken cancellationToken = default);
 }

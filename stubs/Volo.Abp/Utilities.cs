@@ -7,18 +7,16 @@ namespace Volo.Abp.Json
 {
     public interface IJsonSerializer
     {
-        string Serialize(object? obj, bool camelCase = true, bool indented = false);
-        T Deserialize<T>(string jsonString, bool camelCase = true);
+        string Serialize(object? obj);
+        T Deserialize<T>(string jsonString);
     }
 
     public class SystemTextJsonSerializer : IJsonSerializer, ISingletonDependency
     {
-        private static JsonSerializerOptions Options(bool camelCase, bool indented = false)
-            => new(camelCase ? JsonSerializerDefaults.Web : JsonSerializerDefaults.General)
-            { WriteIndented = indented, PropertyNameCaseInsensitive = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+        private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-        public string Serialize(object? obj, bool camelCase = true, bool indented = false) => System.Text.Json.JsonSerializer.Serialize(obj, Options(camelCase, indented));
-        public T Deserialize<T>(string jsonString, bool camelCase = true) => System.Text.Json.JsonSerializer.Deserialize<T>(jsonString, Options(camelCase))!;
+        public string Serialize(object? obj) => System.Text.Json.JsonSerializer.Serialize(obj, Options);
+        public T Deserialize<T>(string jsonString) => System.Text.Json.JsonSerializer.Deserialize<T>(jsonString, Options)!;
     }
 }
 
@@ -27,7 +25,6 @@ namespace Volo.Abp.Threading
     public static class AsyncHelper
     {
         public static TResult RunSync<TResult>(Func<Task<TResult>> func) => Task.Run(func).GetAwaiter().GetResult();
-        public static void RunSync(Func<Task> action) => Task.Run(action).GetAwaiter().GetResult();
     }
 
     public interface ICancellationTokenProvider { CancellationToken Token { get; } }

@@ -148,8 +148,8 @@ public class AssetExcelTests : AssetManagementTestBase
             var assets = (await Assets.GetListAllAsync(new())).Items.OrderBy(x => x.Name).ToList();
             Assert.Equal(["打印机", "服务器"], assets.Select(x => x.Name));
             var server = assets[1];
-            Assert.Equal(("A1", "D1", Room.ToString(), LiSi.ToString(), Dept, "IT"),
-                (server.AssetCode, server.DeviceCode, server.PlaceOfStorage, server.OperatorUser, server.UsageOrganizationUnitId, server.AssetAdscriptionKeys));
+            Assert.Equal(("A1", "D1", Room.ToString(), ZhangSan.ToString(), LiSi.ToString(), Dept, "IT"),
+                (server.AssetCode, server.DeviceCode, server.PlaceOfStorage, server.UsageUser, server.OperatorUser, server.UsageOrganizationUnitId, server.AssetAdscriptionKeys));
             Assert.Equal("0101", server.AssetCategory?.CategoryCode);
             Assert.Equal([ZhangSan.ToString(), Dept.ToString(), Huawei.ToString()],
                 new[] { "Keeper", "KeepDept", "Brand" }.Select(f => server.ExtraProperties.Single(x => x.FieldName == f).Value));
@@ -174,6 +174,11 @@ public class AssetExcelTests : AssetManagementTestBase
                 "第15行【Keeper】的【无人】不存在！", "第15行【KeepDept】的【09】不存在！", "第15行【Brand】的【小米】不存在！"
             ], result.Errors);
             Assert.Equal(2, (await Assets.GetListAllAsync(new())).Items.Count);
+
+            // A row with the system code of an existing asset updates it.
+            Assert.Empty((await Assets.ImportWithBase64Async(Workbook(Header, $"打印机|P1||{assets[0].Code}||||||lisi"))).Errors);
+            assets = (await Assets.GetListAllAsync(new())).Items.OrderBy(x => x.Name).ToList();
+            Assert.Equal([("打印机", "P1", LiSi.ToString()), ("服务器", "A1", LiSi.ToString())], assets.Select(x => (x.Name, x.AssetCode, x.OperatorUser)));
         }
         Assert.Empty((await Assets.GetListAllAsync(new())).Items);
 

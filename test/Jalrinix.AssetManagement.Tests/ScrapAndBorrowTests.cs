@@ -63,7 +63,11 @@ public class ScrapAndBorrowTests : AssetManagementTestBase
 
         Assert.Equal($"资产{other}不在报废单2025年报废单中",
             await RefusedAsync(() => scraps.ScarpAsync(new ScrapAssetsInput { AssetScrapId = order.Id, AssetIds = [other] })));
+        var since = DateTime.Now;
         await scraps.ScarpAsync(scrap);
+        var update = (await Get<IAssetAppService>().GetAssetChangeDetailsAsync(since)).Update;
+        Assert.Equal(new[] { fan, pump }.Order(), update.Select(x => x.Id).Order());
+        Assert.All(update, x => Assert.Equal(AssetStatus.Scrapped, x.Status));
         Assert.Equal(AssetStatus.Scrapped, await StatusAsync(pump));
         Assert.Equal(AssetStatus.Scrapped, await StatusAsync(fan));
         Assert.Equal(AssetStatus.InUse, await StatusAsync(other));

@@ -61,6 +61,8 @@ public class TagAndCategoryTests : AssetManagementTestBase
         Assert.Equal("服务器", tree.Single(x => x.Id == general.Id).Children.Single(x => x.Id == children[0].Id).Children.Single().DisplayName);
         var path = (await categories.GetListAllAsync(new GetAllAssetCategoriesRequestDto { CurrentId = child.Id })).Items;
         Assert.Equal([child.Id, children[0].Id, general.Id], path.Select(x => x.Id));
+        // A read without details carries no children left by a detailed read.
+        Assert.All((await categories.GetListAllAsync(new GetAllAssetCategoriesRequestDto { ParentId = general.Id })).Items, x => Assert.Empty(x.Children));
 
         // Moved under another root: code and level follow the new parent, both parents' counts change.
         var special = roots.Single(x => x.CategoryCode == "02");
@@ -73,6 +75,12 @@ public class TagAndCategoryTests : AssetManagementTestBase
         await categories.DeleteAsync(child.Id);
         Assert.Equal(0, (await categories.GetAsync(moved.Id)).ChildrenCount);
         Assert.Equal(5, (await categories.GetListAsync(new GetAssetCategoryRequestDto())).TotalCount);
+
+        // Moved under its own child: the call ends, the old descendants are recoded once.
+        await categories.UpdateAsync(special.Id, new AssetCategoryUpdateDto { ParentId = moved.Id, CategoryCode = "02", DisplayName = "专用设备" });
+        Assert.Equal(moved.Code + ".00001", (await categories.GetAsync(special.Id)).Code);
+        var recoded = await categories.GetAsync(moved.Id);
+        Assert.Equal((moved.Code + ".00001.00001", 4), (recoded.Code, recoded.Level));
 
         // Seeding again leaves the categories as they are.
         await Get<IDataSeeder>().SeedAsync();

@@ -45,4 +45,10 @@ public class AssetScrapRepository : MemoryDbRepository<AssetScrap, Guid>, IAsset
         scraps.ForEach(s => s.Assets = assets.Where(a => a.AssetScrapId == s.Id).ToList());
         return scraps.AsQueryable();
     }
+
+    public override async Task<AssetScrap> UpdateAsync(AssetScrap entity, bool autoSave = false, CancellationToken cancellationToken = default)
+    {
+        await LazyServiceProvider.LazyGetRequiredService<IRepository<Asset, Guid>>().UpdateManyAsync(entity.Assets, autoSave, cancellationToken);
+        return await base.UpdateAsync(entity, autoSave, cancellationToken);
+    }
 }

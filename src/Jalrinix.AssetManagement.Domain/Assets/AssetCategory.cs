@@ -28,6 +28,14 @@ public class AssetCategory : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public AssetCategory() { }
 
     public AssetCategory(Guid id) : base(id) { }
+
+    internal AssetCategory Detached()
+    {
+        var copy = (AssetCategory)MemberwiseClone();
+        copy.Parent = null;
+        copy.Children = new();
+        return copy;
+    }
 }
 
 public class AssetCategoryData
@@ -69,7 +77,7 @@ public class AssetCategoryRepository : MemoryDbRepository<AssetCategory, Guid>, 
 
     public override async Task<IQueryable<AssetCategory>> WithDetailsAsync()
     {
-        var all = (await GetQueryableAsync()).ToList();
+        var all = (await GetQueryableAsync()).Select(x => x.Detached()).ToList();
         foreach (var category in all)
         {
             category.Parent = all.FirstOrDefault(x => x.Id == category.ParentId);
@@ -92,10 +100,12 @@ public class AssetCategoryRepository : MemoryDbRepository<AssetCategory, Guid>, 
         var parent = all.FirstOrDefault(x => x.Id == entity.ParentId);
         if (entity.Code == null || parent?.Code != ParentCode(entity.Code))
         {
+            var (oldCode, oldLevel) = (entity.Code, entity.Level);
+            var descendants = oldCode == null ? [] : all.Where(x => x.Code?.StartsWith(oldCode + ".") == true).ToList();
             await SetCodeAsync(entity);
-            UpdateDescendants(entity, all);
+            descendants.ForEach(x => (x.Code, x.Level) = (entity.Code + x.Code[oldCode!.Length..], x.Level - oldLevel + entity.Level));
         }
-        await base.UpdateAsync(entity, autoSave, cancellationToken);
+        await base.UpdateAsync(entity.Detached(), autoSave, cancellationToken);
         await UpdateChildrenCountAsync();
         return entity;
     }
@@ -115,16 +125,6 @@ public class AssetCategoryRepository : MemoryDbRepository<AssetCategory, Guid>, 
         var unit = (lastNumber + 1).ToString(new string('0', AssetCategory.CodeUnitLength));
         entity.Code = parent == null ? unit : parent.Code + "." + unit;
         entity.Level = (parent?.Level ?? 0) + 1;
-    }
-
-    private static void UpdateDescendants(AssetCategory parent, List<AssetCategory> all)
-    {
-        foreach (var child in all.Where(x => x.ParentId == parent.Id && x.Id != parent.Id))
-        {
-            child.Code = parent.Code + "." + child.Code.Split('.').Last();
-            child.Level = parent.Level + 1;
-            UpdateDescendants(child, all);
-        }
     }
 
     private static string? ParentCode(string code) => code.Contains('.') ? code[..code.LastIndexOf('.')] : null;

@@ -243,8 +243,8 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                         result.AddError($"第{i + start}行【使用人】的名称【{item.UsageUser}】不存在！");
                         continue;
                     }
-                    item.UsageUser = user.Id.ToString();
                 }
+                item.UsageUser = user.Id.ToString();
             }
 
             //经办人,匹配依据为用户名或者名称
@@ -266,8 +266,8 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                         result.AddError($"第{i + start}行【经办人】的名称【{item.OperatorUser}】不存在！");
                         continue;
                     }
-                    item.OperatorUser = user.Id.ToString();
                 }
+                item.OperatorUser = user.Id.ToString();
             }
 
             #endregion

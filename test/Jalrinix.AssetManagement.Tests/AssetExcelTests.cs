@@ -123,6 +123,9 @@ public class AssetExcelTests : AssetManagementTestBase
         {
             error = await Assert.ThrowsAsync<UserFriendlyException>(() => Assets.ExportExcelAssetDataAsync(new()));
             Assert.Equal("资产数据导入模板不存在！", error.Message);
+            Directory.CreateDirectory("temp");
+            File.WriteAllText("temp/asset-template.xlsx", "x"); // not a workbook: the export fails, not returns a deleted file
+            await Assert.ThrowsAnyAsync<Exception>(() => Assets.ExportExcelAssetDataAsync(new()));
         }
         finally
         {
@@ -175,8 +178,8 @@ public class AssetExcelTests : AssetManagementTestBase
             ], result.Errors);
             Assert.Equal(2, (await Assets.GetListAllAsync(new())).Items.Count);
 
-            // A row with the system code of an existing asset updates it.
-            Assert.Empty((await Assets.ImportWithBase64Async(Workbook(Header, $"打印机|P1||{assets[0].Code}||||||lisi"))).Errors);
+            // A row with the system code of an existing asset updates it, keeping or changing its own codes.
+            Assert.Empty((await Assets.ImportWithBase64Async(Workbook(Header, $"打印机|P1||{assets[0].Code}||||||lisi", $"服务器|A1|D1|{assets[1].Code}||||||lisi"))).Errors);
             assets = (await Assets.GetListAllAsync(new())).Items.OrderBy(x => x.Name).ToList();
             Assert.Equal([("打印机", "P1", LiSi.ToString()), ("服务器", "A1", LiSi.ToString())], assets.Select(x => (x.Name, x.AssetCode, x.OperatorUser)));
         }

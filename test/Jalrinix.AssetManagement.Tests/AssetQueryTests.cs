@@ -71,7 +71,8 @@ public class AssetQueryTests : AssetTestBase
         var all = await Assets.GetListAllAsync(new GetListAllAssetRequestDto { LinkSourceType = AssetLinkSourceType.Detected });
         Assert.Equal("联想", Extra(all.Items.Single(), "品牌"));
         Assert.Equal(2, (await Assets.GetListAllAsync(new GetListAllAssetRequestDto { LinkSourceType = AssetLinkSourceType.NotDetected })).Items.Count);
-        Assert.Equal(3, (await Assets.GetListAllAsync(new GetListAllAssetRequestDto())).Items.Count);
+        Assert.Equal(3, (await Assets.GetListAllAsync(new GetListAllAssetRequestDto { ExtendProperties = null })).Items.Count);
+        Assert.Equal([ids["笔记本"]], await Assets.GetIdsAsync(new GetListAllAssetRequestDto { LinkSourceType = AssetLinkSourceType.Detected }));
         Assert.Equal([ids["打印机"], ids["台式机"]], await Assets.GetIdsAsync(new GetListAllAssetRequestDto { AssetAdscriptionKeys = "OA" }));
         Assert.Equal([ids["台式机"]], await Assets.GetIdsAsync(new GetListAllAssetRequestDto
         {

@@ -110,7 +110,7 @@ public class ScrapAndBorrowTests : AssetManagementTestBase
         var borrow = await BorrowAsync("JY-001", ZhangSan, DeviceDept, Day1, pump, fan);
 
         var first = await ReturnAsync("GH-001", ZhangSan, DeviceDept, Day1, pump);
-        Assert.Equal(AssetStatus.InStore, await StatusAsync(pump));
+        Assert.Equal(AssetStatus.InUse, await StatusAsync(pump));
         Assert.Equal(AssetStatus.Borrowed, await StatusAsync(fan));
         var records = Get<IAssetBorrowReturnRecordRepository>();
         Assert.Equal(first.Id, (await records.GetAsync(x => x.AssetId == pump)).ReturnRecordId);
@@ -127,6 +127,7 @@ public class ScrapAndBorrowTests : AssetManagementTestBase
         Assert.Equal($"资产{pump}未被借用，无法归还", await RefusedAsync(() => ReturnAsync("GH-003", ZhangSan, DeviceDept, Day2, pump)));
         Assert.Equal($"资产{idle}未被借用，无法归还", await RefusedAsync(() => ReturnAsync("GH-004", ZhangSan, DeviceDept, Day2, idle)));
         Assert.Equal(AssetStatus.InUse, await StatusAsync(idle));
+        await BorrowAsync("JY-002", ZhangSan, DeviceDept, Day2, pump); // a returned asset can be borrowed again
     }
 
     [Fact]
@@ -163,6 +164,7 @@ public class ScrapAndBorrowTests : AssetManagementTestBase
         var last = await records.GetLastRecordAsync(pump);
         Assert.Equal(("JY-001", "GH-001"), (last.BorrowRecord!.OrderCode, last.ReturnRecord!.OrderCode));
         Assert.Null((await records.GetLastRecordAsync(crane)).ReturnRecord);
+        Assert.Null(await records.GetLastRecordAsync(idle));
 
         foreach (var token in new[] { null, "wrong" })
             Assert.Equal("请输入正确的token", await RefusedAsync(() => records.GetBorrowReturnRecordsAsync(new GetBorrowReturnRecordsInput { Token = token! })));

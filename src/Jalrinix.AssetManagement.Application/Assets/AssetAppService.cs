@@ -158,6 +158,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
         {
             FileHelper.DeleteIfExists(targetFile);
             Logger.LogException(e);
+            throw;
         }
 
 

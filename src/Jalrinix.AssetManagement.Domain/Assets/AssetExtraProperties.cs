@@ -164,7 +164,7 @@ public class AssetExtraPropertyManager(IAssetExtraPropertyRepository repository,
         var isNew = row == null;
         row ??= new AssetExtraProperty(GuidGenerator.Create(), assetId);
         await SetValuesAsync(row, values);
-        return isNew ? await repository.InsertAsync(row, autoSave) : await repository.UpdateAsync(row);
+        return isNew ? await repository.InsertAsync(row, autoSave) : await repository.UpdateAsync(row, autoSave);
     }
 
     // Values of fields without an enabled config have no column and are not stored.

@@ -55,7 +55,7 @@ public class
     public async Task<AssetBorrowReturnRecordDto> GetLastRecordAsync(Guid assetId)
     {
         var entity= await _repository.GetLastRecordAsync(assetId).ConfigureAwait(false);
-        return MapOutputDto(entity);
+        return entity == null ? null : MapOutputDto(entity);
     }
 
     [AllowAnonymous]

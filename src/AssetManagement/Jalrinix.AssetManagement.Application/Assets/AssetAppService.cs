@@ -40,7 +40,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
         var assetAdscriptionIds = new List<Guid>();
         if (!input.AssetAdscriptionKeys.IsNullOrWhiteSpace())
         {
-            var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").ToList();
+            var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
             var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key)).ConfigureAwait(false);
             assetAdscriptionIds = assetAdscriptions.Select(x => x.Id).ToList();
         }
@@ -102,8 +102,16 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
         var assetAdscriptionIds = new List<Guid>();
         if (!input.AssetAdscriptionKeys.IsNullOrWhiteSpace())
         {
-            var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").ToList();
+            var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
             assetAdscriptionIds = (await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key)).ConfigureAwait(false)).Select(x => x.Id).ToList();
+        }
+
+        // 关联来源类型同列表查询：全部不限，未检测isLinked=0，已检测isLinked=1
+        if (input.LinkSourceType.HasValue)
+        {
+            var assetLinkSource = await _assetLinkSourceManager.FindByNameAsync("Jalrinix.DeviceManagement").ConfigureAwait(false);
+            input.AssetLinkSourceIds = input.LinkSourceType == AssetLinkSourceType.NotBind ? new List<Guid>() : new List<Guid> { assetLinkSource.Id };
+            input.IsLinked = input.LinkSourceType == AssetLinkSourceType.NotBind ? null : input.LinkSourceType == AssetLinkSourceType.Detected;
         }
 
         return await _assetRepository
@@ -299,6 +307,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
         {
             FileHelper.DeleteIfExists(tempPath);
             Logger.LogException(e);
+            throw;
         }
 
         return new FileDto

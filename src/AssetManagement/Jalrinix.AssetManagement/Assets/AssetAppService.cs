@@ -64,7 +64,7 @@ namespace Jalrinix.AssetManagement.Assets
 
             await base.MapToEntityAsync(updateInput, entity).ConfigureAwait(false);
 
-            if (!updateInput.Tags.IsNullOrEmpty())
+            if (updateInput.Tags != null)
             {
                 //处理标签(原实体有，更新实体没有，则删除)
                 entity.Tags.RemoveAll(x => !updateInput.Tags.Contains(x.Tag!.Name));

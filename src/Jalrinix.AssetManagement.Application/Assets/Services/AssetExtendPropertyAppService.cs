@@ -123,7 +123,7 @@ namespace Jalrinix.AssetManagement.Assets
                 }
                 else
                 {
-                    assetExtraPropertyConfig = notMappedConfigurations2.FirstOrDefault();
+                    assetExtraPropertyConfig = notMappedConfigurations2.FirstOrDefault() ?? throw new Volo.Abp.UserFriendlyException("没有可用的扩展属性配置！");
                     notMappedConfigurations2.Remove(assetExtraPropertyConfig);
                     assetExtraPropertyConfig.SetAdscriptionId(input.AdscriptionId);
                     assetExtraPropertyConfig.Enable();

@@ -129,7 +129,7 @@ namespace Jalrinix.AssetManagement.AssetExtraProperties
                 else
                 {
                     // 设置为与指定实体相关的字段
-                    config = nullColumnNameConfigurations.FirstOrDefault();
+                    config = nullColumnNameConfigurations.FirstOrDefault() ?? throw new UserFriendlyException("没有可用的扩展属性配置！");
                     nullColumnNameConfigurations.Remove(config);
                     config.Enable();
                     config.ColumnName = property.FieldName;
@@ -137,6 +137,8 @@ namespace Jalrinix.AssetManagement.AssetExtraProperties
 
                 config = await _assetExtraPropertyConfigRepository.UpdateAsync(config).ConfigureAwait(false);
             }
+
+            await _assetExtraPropertyConfigManager.ClearCacheAsync().ConfigureAwait(false);
         }
 
 
@@ -301,7 +303,7 @@ namespace Jalrinix.AssetManagement.AssetExtraProperties
             if (adscriptionKeys != null)
             {
                 var adscriptionIds = new List<Guid>();
-                var keys = adscriptionKeys.Split(',');
+                var keys = adscriptionKeys.Split(',').Select(x => x.Trim()).ToArray();
                 adscriptionIds = (await _assetAdscriptionRepository.GetListAsync(x => keys.Contains(x.Key))
                     .ConfigureAwait(false)).Select(x => x.Id).ToList();
                 var properties = await _assetExtraPropertyConfigManager.GetEnabledExtendPropertiesAsync(adscriptionIds, false)
@@ -348,7 +350,7 @@ namespace Jalrinix.AssetManagement.AssetExtraProperties
             }
             else
             {
-                config = configurations.First(x => x.ColumnName.IsNullOrEmpty());
+                config = configurations.FirstOrDefault(x => x.ColumnName.IsNullOrEmpty()) ?? throw new UserFriendlyException("没有可用的扩展属性配置！");
                 config.ColumnName = property.FieldName;
                 config.Enable();
             }

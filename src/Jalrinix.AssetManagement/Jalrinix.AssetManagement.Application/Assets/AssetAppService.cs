@@ -97,7 +97,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                         result.AddError($"第{i + start}行的资产系统编码【{item.Code}】不存在！");
                         continue;
                     }
-                    if (existAssets.Any(x => x.AssetCode == item.AssetCode))
+                    if (existAssets.Any(x => x.AssetCode == item.AssetCode && x.Code != item.Code))
                     {
                         result.AddError($"第{i + start}行的资产编码【{item.AssetCode}】已存在！");
                         continue;
@@ -126,7 +126,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                 }
                 else
                 {
-                    if (existAssets.Any(x => x.DeviceCode == item.DeviceCode))
+                    if (existAssets.Any(x => x.DeviceCode == item.DeviceCode && x.Code != item.Code))
                     {
                         result.AddError($"第{i + start}行的设备编码【{item.DeviceCode}】已存在！");
                         continue;
@@ -136,7 +136,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
             //存放位置需要存储在basedata里面,匹配依据为存放位置的全称
             if (!item.PlaceOfStorage.IsNullOrWhiteSpace())
             {
-                var baseDataDto = baseDataDtos.FirstOrDefault(entity => entity.FullName == item.PlaceOfStorage);
+                var baseDataDto = baseDataDtos.FirstOrDefault(entity => entity.Category == "positions" && entity.FullName == item.PlaceOfStorage);
                 baseDataDto ??= await baseDataAppService.GetByFullNameAsync(new GetByFullNameInput() { Category = "positions", FullName = item.PlaceOfStorage });
                 if (baseDataDto == null)
                 {
@@ -314,7 +314,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
 
                 if (enableExtraProperty.DataType == ExtendPropertyDataTypes.BaseDataSingle)
                 {
-                    var baseDataDto = baseDataDtos.FirstOrDefault(entity => entity.FullName == extraProperty.Value);
+                    var baseDataDto = baseDataDtos.FirstOrDefault(entity => entity.Category == enableExtraProperty.DataTypeId && entity.FullName == extraProperty.Value);
                     baseDataDto ??= await baseDataAppService.GetByFullNameAsync(new GetByFullNameInput() { Category = enableExtraProperty.DataTypeId, FullName = extraProperty.Value });
                     if (baseDataDto == null)
                     {

@@ -165,8 +165,9 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
 
             foreach (var item in adscriptionExtraPropertys)
             {
-                item.AssetExtraPropertyConfigId =
-                    configurations.FirstOrDefault(p => p.ColumnName == item.FieldName).Id;
+                var configuration = configurations.FirstOrDefault(p => p.ColumnName == item.FieldName);
+                if (configuration == null) continue;
+                item.AssetExtraPropertyConfigId = configuration.Id;
 
                 if (await assetRepository.FirstOrDefaultAsync(p =>
                     p.AssetAdscriptionId == item.AssetAdscriptionId &&
@@ -195,7 +196,7 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
             foreach (var item in adscriptionExtraPropertys)
             {
                 item.AssetExtraPropertyConfigId =
-                    configurations.FirstOrDefault(p => p.ColumnName == item.FieldName).Id;
+                    configurations.FirstOrDefault(p => p.ColumnName == item.FieldName)?.Id ?? Guid.Empty;
             }
 
             await assetRepository.DeleteManyAsync(ObjectMapper

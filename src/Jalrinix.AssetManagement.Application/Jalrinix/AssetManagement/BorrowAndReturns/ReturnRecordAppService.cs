@@ -55,7 +55,7 @@ namespace Jalrinix.AssetManagement.BorrowAndReturns;
                 throw new Volo.Abp.UserFriendlyException($"资产{item}未被借用，无法归还");
             }
             var asset = await _assetRepository.GetAsync(item);
-            asset.SetStatus(AssetStatus.InStore);
+            asset.SetStatus(AssetStatus.InUse);
             await _assetRepository.UpdateAsync(asset);
             jieyong.Return(d.Id);
             await _assetBorrowReturnRecordRepository.UpdateAsync(jieyong);

@@ -242,7 +242,7 @@ namespace Jalrinix.AssetManagement.Assets
                 });
 
             }
-            return searchExtendPropertyInputs!.Select(x => new NameValue(x.FieldName, x.Value)).ToList();
+            return searchExtendPropertyInputs?.Select(x => new NameValue(x.FieldName, x.Value)).ToList() ?? new List<NameValue>();
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace Jalrinix.AssetManagement.Assets
 
             if (!input.AssetAdscriptionKeys.IsNullOrWhiteSpace())
             {
-                var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").ToList();
+                var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
                 var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key));
                 assetAdscriptionIds = assetAdscriptions.Select(x => x.Id).ToList();
             }

@@ -1,172 +1,334 @@
-using Jalrinix.AssetManagement.AssetAdscriptions.Dtos;
+using DataPipeline.Application;
+using DataPipeline.Application.Contracts;
+using Jalrinix.AssetManagement.AssetAdscriptions;
+using Jalrinix.AssetManagement.Assets.Dtos;
+using Jalrinix.AssetManagement.AssetExtraProperties.Dtos;
 using Jalrinix.AssetManagement.AssetLinks;
+using Jalrinix.AssetManagement.Assets.Extensions;
+using Jalrinix.AssetManagement.Devices;
+using Jalrinix.AssetManagement.Localization;
+using Jalrinix.AssetManagement.Tags;
+using Jalrinix.AssetManagement.Tags.Dtos;
+using Jalrinix.AttachmentManagement.Attachments;
+using Jalrinix.AttachmentManagement.PhotoAlbums;
+using Jalrinix.ExtendPropertyManagement.ExtendProperties;
+using Jalrinix.ExtendPropertyManagement.ExtendProperties.Dtos;
+using Jalrinix.Utility.Linqs;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using OfficeOpenXml;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
-using DataPipeline.Application.Contracts.OrgaizationUnits;
-using Jalrinix.AbpExtensions.EpPlus;
-using Jalrinix.AssetManagement.AssetAdscriptions;
-using Jalrinix.AssetManagement.Assets.Dtos;
-using Jalrinix.Basals.BaseDatas;
-using Jalrinix.Basals.BaseDatas.Dtos;
-using Jalrinix.Utility;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.Extensions.Logging;
-using OfficeOpenXml;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
-using Jalrinix.ValueTaker;
-using OfficeOpenXml.Style;
 using Volo.Abp.Application.Services;
-using Volo.Abp.IO;
+using Volo.Abp.BackgroundJobs;
+using Volo.Abp.Domain.Entities;
+using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Http;
+using Volo.Abp.Json;
+using Volo.Abp.MultiTenancy;
+using Volo.Abp.Guids;
+using Jalrinix.AbpExtensions.EpPlusExtensions;
+using Jalrinix.AssetManagement.Assets.Options;
 using Volo.Abp.Uow;
+using Volo.Abp.Auditing;
 
-namespace Jalrinix.AssetManagement.Assets;
-
-public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, GetAssetRequestDto, AssetCreateDto, AssetUpdateDto>,
-    IAssetAppService
+namespace Jalrinix.AssetManagement.Assets
 {
-    private async Task SetOrganizationUnitsToExcel(ExcelPackage package)
+    [Authorize]
+    [RemoteService(IsEnabled = false)]
+    public partial class AssetAppService :
+        CrudAppService<
+            Asset,
+            AssetDto,
+            Guid,
+            GetAssetRequestDto,
+            AssetCreateDto,
+            AssetUpdateDto>
+        ,
+        IAssetAppService
     {
-        //部门数据Sheet
-        var organizationUnits = await LazyServiceProvider.LazyGetRequiredService<IHdOrganizationUnitLookupAppService>().GetListAllAsync(null)
-            .ConfigureAwait(false);
+        protected override string CreatePolicyName => "AssetManagement.Asset.Create";
 
-        var organizationUnitsSheet = package.Workbook.Worksheets.Add("部门数据");
-        organizationUnitsSheet.Cells[1, 1, 1, 4].Merge = true;
-        organizationUnitsSheet.Cells[1, 1, 1, 4].Value = "部门信息";
-        organizationUnitsSheet.Cells[1, 1, 1, 4].Style.VerticalAlignment = ExcelVerticalAlignment.Center;
-        organizationUnitsSheet.Cells[2, 1, 2, 4].Style.Font.Bold = true;
-        organizationUnitsSheet.Cells[2, 1].Value = "ID";
-        organizationUnitsSheet.Cells[2, 2].Value = "部门名称";
-        organizationUnitsSheet.Cells[2, 3].Value = "部门编码";
-        organizationUnitsSheet.Cells[2, 4].Value = "上级部门";
-        for (int j = 0; j < organizationUnits.Items.Count; j++)
+        protected override string DeletePolicyName => "AssetManagement.Asset.Delete";
+
+        protected override string UpdatePolicyName => "AssetManagement.Asset.Edit";
+
+
+        private readonly IAssetRepository _assetRepository;
+        private readonly IAssetAdscriptionRepository _assetAdscriptionRepository;
+        private readonly ITagManager _tagManager;
+        private readonly IAssetCodeGenerator _assetCodeGenerator;
+        private readonly IExtendPropertyRepository _extendPropertyRepository;
+        private readonly IAssetExtraPropertyConfigManager _assetExtraPropertyConfigManager;
+        private readonly IExtendPropertyAppService _extendPropertyAppService;
+        private readonly IExtendPropertyManager _extendPropertyManager;
+        private readonly IAssetExtraPropertyManager _assetExtraPropertyManager;
+        private readonly IAssetExtraPropertyRepository _assetExtraPropertyRepository;
+        private readonly IAssetCategoryRepository _assetCategoryRepository;
+        private readonly IPhotoAlbumManager _photoAlbumManager;
+        private readonly IAttachmentManager _attachmentManager;
+        private readonly IAssetLinkRepository _assetLinkRepository;
+        private readonly IAssetLinkSourceRepository _assetLinkSourceRepository;
+        private readonly ITagRepository _tagRepository;
+        private readonly IAssetLinkSourceManager _assetLinkSourceManager;
+        private readonly ICurrentTenant _currentTenant;
+        private readonly IJsonSerializer _jsonSerializer;
+        private readonly IBackgroundJobManager _backgroundJobManager;
+
+        protected string AssetTemplateFileName => "temp/asset-template.xlsx";
+        protected ImportAssetOptions Options { get; }
+        protected IDeviceDataProvider DeviceDataProvider => LazyServiceProvider.LazyGetRequiredService<IDeviceDataProvider>();
+
+        public AssetAppService
+            (IOptions<ImportAssetOptions> options
+            , ITagManager tagManager
+            , IAssetCodeGenerator assetCodeGenerator
+            , IAssetRepository repository
+            , IAssetAdscriptionRepository assetAdscriptionRepository
+            , IExtendPropertyRepository extendPropertyRepository
+            , IAssetCategoryRepository assetCategoryRepository
+            , IAssetExtraPropertyConfigManager assetExtraPropertyConfigManager
+            , IExtendPropertyAppService extendPropertyAppService
+            , IExtendPropertyManager extendPropertyManager
+            , IAssetExtraPropertyManager assetExtraPropertyManager
+            , IPhotoAlbumManager photoAlbumManager
+            , IAttachmentManager attachmentManager
+            , IAssetLinkRepository assetLinkRepository
+            , IAssetLinkSourceRepository assetLinkSourceRepository
+            , IAssetExtraPropertyRepository assetExtraPropertyRepository
+            , ITagRepository tagRepository
+            , IAssetLinkSourceManager assetLinkSourceManager
+            , ICurrentTenant currentTenant
+            , IJsonSerializer jsonSerializer, IBackgroundJobManager backgroundJobManager
+            ) : base(repository)
         {
-            var organizationUnit = organizationUnits.Items[j];
-            organizationUnitsSheet.Cells[2 + j + 1, 1].Value = organizationUnit.Id.ToString();
-            organizationUnitsSheet.Cells[2 + j + 1, 2].Value = organizationUnit.DisplayName.ToString();
-            organizationUnitsSheet.Cells[2 + j + 1, 3].Value = organizationUnit.Code.ToString();
-            organizationUnitsSheet.Cells[2 + j + 1, 4].Value = "";
-            if (organizationUnit.ParentId is not null)
+            LocalizationResource = typeof(AssetManagementResource);
+
+            Options = options.Value;
+            _tagManager = tagManager;
+            _assetRepository = repository;
+            _assetAdscriptionRepository = assetAdscriptionRepository;
+            _assetCodeGenerator = assetCodeGenerator;
+            _extendPropertyRepository = extendPropertyRepository;
+            _assetExtraPropertyConfigManager = assetExtraPropertyConfigManager;
+            _extendPropertyAppService = extendPropertyAppService;
+            _extendPropertyManager = extendPropertyManager;
+            _assetExtraPropertyManager = assetExtraPropertyManager;
+            _assetCategoryRepository = assetCategoryRepository;
+            _photoAlbumManager = photoAlbumManager;
+            _attachmentManager = attachmentManager;
+            _assetLinkRepository = assetLinkRepository;
+            _assetLinkSourceRepository = assetLinkSourceRepository;
+            _assetExtraPropertyRepository = assetExtraPropertyRepository;
+            _tagRepository = tagRepository;
+            _assetLinkSourceManager = assetLinkSourceManager;
+            _currentTenant = currentTenant;
+            _jsonSerializer = jsonSerializer;
+            _backgroundJobManager = backgroundJobManager;
+        }
+
+
+        /// <summary>
+        /// 映射资产的数据到Dto
+        /// </summary>
+        /// <param name="item"></param>
+        /// <returns></returns>
+        private async Task<AssetDto> MapEntityWithDetailToDtoAsync(AssetWithDetail item)
+        {
+
+            var resultDto = ObjectMapper.Map<Asset, AssetDto>(item.Asset);
+            MapExtraConfigValues(resultDto, item.AssetExtraPropertyConfigs);
+            MapExtendPropertyAsync(resultDto, item.ExtendProperties);
+            resultDto.AssetCategory = ObjectMapper.Map<AssetCategory, AssetCategoryDto>(item.AssetCategory);
+            resultDto.PhotoAlbums = ObjectMapper.Map<List<PhotoAlbum>, List<PhotoAlbumDto>>(item.PhotoAlbums);
+            resultDto.Attachments = ObjectMapper.Map<List<Attachment>, List<AttachmentDto>>(item.Attachments);
+            resultDto.AssetLinks = ObjectMapper.Map<List<AssetLink>, List<AssetLinkDto>>(item.AssetLinks);
+            resultDto.Tags = ObjectMapper.Map<List<Tag>, List<TagDto>>(item.Tags);
+
+            return resultDto;
+
+        }
+
+        /// <summary>
+        /// 设置资产的关联来源
+        /// </summary>
+        /// <param name="entity"></param>
+        /// <param name="linkSourceNames"></param>
+        /// <returns></returns>
+        private async Task SetAssetLinkSource(Asset entity, string linkSourceNames)
+        {
+            if (!linkSourceNames.IsNullOrWhiteSpace()) // 如果linkSourceNames不为空值,
             {
-                var parent = organizationUnits.Items.FirstOrDefault(x => x.Id == organizationUnit.ParentId.Value);
-                organizationUnitsSheet.Cells[2 + j + 1, 4].Value = parent?.DisplayName;
+                entity.AssetLinkSources.Clear(); //取消已有的关系,
+                var assetSources = linkSourceNames.Split(",").Select(x => x.Trim()).ToArray();
+                foreach (var assetSource in assetSources)
+                {
+                    var assetLinkSource = await _assetLinkSourceManager.FindByNameAsync(assetSource); //只能绑定已有的数据
+                    if (assetLinkSource != null)
+                    {
+                        entity.SetAssetLinkSource(assetLinkSource.Id);
+                    }
+                }
+
+            }
+
+        }
+
+        private async Task SetAssetAdscriptionKeys(Asset asset, string assetAdscriptionKeys)
+        {
+            if (!assetAdscriptionKeys.IsNullOrWhiteSpace())
+            {
+                asset.AssetAdscriptions.Clear();
+                var keys = assetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToArray();
+                var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => keys.Contains(x.Key));
+                foreach (var assetAdscriptionId in assetAdscriptions.Select(x => x.Id).ToArray())
+                {
+                    asset.AddAssetAdscription(assetAdscriptionId);
+                }
             }
         }
-    }
 
-
-    private static void SetPositionsToExcel(ExcelPackage package, List<BaseDataDto> positions)
-    {
-        var sheet = package.Workbook.Worksheets.Add("位置数据");
-        sheet.Name = "位置数据";
-        sheet.Cells[1, 1, 1, 4].Merge = true;
-        sheet.Cells[1, 1, 1, 4].Value = "位置数据";
-        sheet.Cells[1, 1, 1, 4].Style.VerticalAlignment = ExcelVerticalAlignment.Center;
-        sheet.Cells[2, 1, 2, 4].Style.Font.Bold = true;
-        sheet.Cells[2, 1].Value = "ID";
-        sheet.Cells[2, 2].Value = "位置编码";
-        sheet.Cells[2, 3].Value = "位置名称";
-        sheet.Cells[2, 4].Value = "位置全称";
-        for (int j = 0; j < positions.Count; j++)
+        public async Task DeleteByIdsAsync(DeleteManyInput input)
         {
-            var position = positions[j];
-            sheet.Cells[2 + j + 1, 1].Value = position.Id.ToString();
-            sheet.Cells[2 + j + 1, 2].Value = position.Code;
-            sheet.Cells[2 + j + 1, 3].Value = position.Name;
-            sheet.Cells[2 + j + 1, 4].Value = position.FullName;
-        }
-    }
-
-
-    private async Task<List<BaseDataDto>> GetBaseDataDtosByCategoryAsync(string category)
-    {
-        var resultDtos = await LazyServiceProvider.LazyGetRequiredService<IBaseDataAppService>()
-            .GetListByCategoryAsync(new GetListByCategoryInput()
+            foreach (var id in input.AssetIds)
             {
-                Category = category
-            }).ConfigureAwait(false);
-        var result = new List<BaseDataDto>();
-        GetBaseDataDtos(resultDtos.Items.ToList(), result);
-        result = result.Distinct().OrderBy(x => x.Code).ToList();
-        return result;
-    }
-
-    private void GetBaseDataDtos(List<BaseDataDto> resultDtos, List<BaseDataDto> outList)
-    {
-        outList.AddRange(resultDtos);
-        foreach (var resultDto in resultDtos)
-        {
-            if (!resultDto.Children.IsNullOrEmpty())
-            {
-                GetBaseDataDtos(resultDto.Children, outList);
+                await DeleteAsync(id);
             }
         }
-    }
 
-    [UnitOfWork(true, IsolationLevel.Unspecified, 2 * 60 * 1000)]
-    public async Task<FileDto> ExportExcelAssetDataAsync(GetListAllAssetRequestDto input)
-    {
-        var assetResult = await GetListAllAsync(input).ConfigureAwait(false);
-        if (assetResult.Items.Count == 0)
+
+        /// <summary>
+        /// 获取单个资产
+        /// </summary>
+        /// <param name="id"></param>
+        /// <returns></returns>
+        /// <exception cref="UserFriendlyException"></exception>
+        public override async Task<AssetDto> GetAsync(Guid id)
         {
-            throw new UserFriendlyException("当前查询无数据！");
+            var assetWithDetails = await _assetRepository.GetByIdsWithDetailAsync(new Guid[] { id });
+
+            if (assetWithDetails.IsNullOrEmpty())
+            {
+                throw new UserFriendlyException($"没有找到id{id}对应的实体", logLevel: LogLevel.Warning);
+            }
+
+            return await MapEntityWithDetailToDtoAsync(assetWithDetails.FirstOrDefault()!);
         }
 
-        var path = Environment.CurrentDirectory;
-        var templatePath = Path.Combine(path, AssetTemplateFileName);
-        if (!File.Exists(templatePath))
+        /// <summary>
+        /// 检验扩展字段条件
+        /// </summary>
+        /// <param name="searchExtendPropertyInputs"></param>
+        /// <returns></returns>
+        private async Task<List<NameValue>> CheckExtendProperties(List<SearchExtendPropertyInput>? searchExtendPropertyInputs)
         {
-            throw new UserFriendlyException("资产数据导入模板不存在！");
+            if (!searchExtendPropertyInputs.IsNullOrEmpty())
+            {
+                var propertyConfigurations = await _assetExtraPropertyConfigManager.GetEnabledExtendPropertyConfigurationsAsync();
+
+                searchExtendPropertyInputs = searchExtendPropertyInputs.Where(x => propertyConfigurations.Any(p => p.ColumnName == x.FieldName)).ToList();
+
+                searchExtendPropertyInputs.ForEach(item =>
+                {
+                    var config = propertyConfigurations.FirstOrDefault(x => x.ColumnName == item.FieldName);
+                    item.FieldName = config!.ColumnValue;
+                });
+
+            }
+            return searchExtendPropertyInputs?.Select(x => new NameValue(x.FieldName, x.Value)).ToList() ?? new List<NameValue>();
         }
 
-        var tempFolder = Path.Combine(path, "temp");
-        DirectoryHelper.CreateIfNotExists(tempFolder);
-
-        var targetFile = Path.Combine(tempFolder, GuidGenerator.Create().ToString());
-
-        try
+        /// <summary>
+        /// 检验动态条件
+        /// </summary>
+        /// <param name="dynamicConditions"></param>
+        /// <returns></returns>
+        /// <exception cref="UserFriendlyException"></exception>
+        private List<DynamicCondition>? CheckDynamicCondition(List<DynamicCondition>? dynamicConditions)
         {
-            File.Copy(templatePath, targetFile);
+            if (!dynamicConditions.IsNullOrEmpty())
+            {
+                foreach (var dynamicCondition in dynamicConditions)
+                {
+                    if (dynamicCondition.Name.IsNullOrEmpty())
+                    {
+                        throw new UserFriendlyException(L["DynamicParamsErrorMessage"], logLevel: LogLevel.Warning);
+                    }
 
-            var positions = await GetBaseDataDtosByCategoryAsync("positions")
-                .ConfigureAwait(false);
+                    if (dynamicCondition.Exp.IsNullOrEmpty())
+                    {
+                        throw new UserFriendlyException(L["DynamicParamsExpNull", dynamicCondition.Name], logLevel: LogLevel.Warning);
+                    }
 
-            var assetAdscriptions = await _assetAdscriptionRepository.GetListAllAsync(null, null, false)
-                .ConfigureAwait(false);
-
-            using var package = new ExcelPackage(new FileInfo(templatePath));
-            //资产数据Sheet处理
-            await SetAssetDataToExcel(package, assetResult.Items.ToList(), 3, positions, assetAdscriptions)
-                .ConfigureAwait(false);
-            //位置数据Sheet处理
-            SetPositionsToExcel(package, positions);
-
-            //部门数据Sheet处理
-            await SetOrganizationUnitsToExcel(package).ConfigureAwait(false);
-
-            //责任中心数据Sheet处理
-            SetAdscriptionsToExcel(package, assetAdscriptions);
-
-            package.SaveAs(new FileInfo(targetFile));
-        }
-        catch (Exception e)
-        {
-            FileHelper.DeleteIfExists(targetFile);
-            Logger.LogException(e);
-            throw;
+                    dynamicCondition.Name = dynamicCondition.Name.ToUpperFirst();
+                }
+            }
+            return dynamicConditions;
         }
 
 
-        return new FileDto
+        /// <summary>
+        /// 查找所有资产
+        /// </summary>
+        /// <param name="input"></param>
+        /// <returns></returns>
+        public async override Task<PagedResultDto<AssetDto>> GetListAsync(GetAssetRequestDto input)
         {
-            FilePath = targetFile,
-            FileName = Path.GetFileName(targetFile),
-            FileType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
-        };
+            var dynamicConditions = CheckDynamicCondition(input.Conditions);
+            var extendProperties = await CheckExtendProperties(input.ExtendProperties);
+
+            List<Guid> assetAdscriptionIds = new();
+
+            if (!input.AssetAdscriptionKeys.IsNullOrWhiteSpace())
+            {
+                var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
+                var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key));
+                assetAdscriptionIds = assetAdscriptions.Select(x => x.Id).ToList();
+            }
+
+            var assetLinkSource = await _assetLinkSourceManager.FindByNameAsync("Jalrinix.DeviceManagement");
+
+            if (input.LinkSourceType == AssetLinkSourceType.All)
+            {   //全部
+                input.AssetLinkSourceIds = new List<Guid>();
+                input.IsLinked = null;
+            }
+            if (input.LinkSourceType == AssetLinkSourceType.NotLinked)
+            {
+                //非关系
+                input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
+                input.IsLinked = false;
+            }
+
+            if (input.LinkSourceType == AssetLinkSourceType.IsLinked)
+            {
+                //有关系
+                input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
+                input.IsLinked = true;
+            }
+
+            var totalcount = await _assetRepository.GetCountAsync(input.Filter, input.Status,
+                input.IsLinked, input.AssetLinkSourceIds,
+                input.Tags, assetAdscriptionIds, extendProperties, dynamicConditions);
+
+            var list = await _assetRepository.GetListWithDetailAsync(input.Filter, input.Status, input.IsLinked, input.AssetLinkSourceIds, input.Tags,
+                assetAdscriptionIds, extendProperties, dynamicConditions, input.SkipCount, input.MaxResultCount, input.Sorting1, input.Sorting2);
+
+            List<AssetDto> dtos = new List<AssetDto>();
+            foreach (var assetWithDetail in list)
+            {
+                var result = await MapEntityWithDetailToDtoAsync(assetWithDetail);
+                dtos.Add(result);
+            }
+            return new PagedResultDto<AssetDto>(totalcount, dtos);
+        }
+
     }
 }

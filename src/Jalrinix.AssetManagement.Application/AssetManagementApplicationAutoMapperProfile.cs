@@ -31,7 +31,7 @@ public class AssetManagementApplicationAutoMapperProfile : Profile
         CreateMapForAssetLinkData();
         CreateMapForAssetAdscription();
         CreateMapForAssetAdscriptionCreateUpdateDto();
-        CreateMapForAssetAdscriptionUpdateUpdateDto();
+        CreateMapForAssetAdscriptionUpdateDto();
         CreateMapForAsset();
         CreateMapForAssetCreateUpdateDto();
         CreateMapForCategory();
@@ -47,7 +47,7 @@ public class AssetManagementApplicationAutoMapperProfile : Profile
         CreateMapForAssetScrap();
         CreateMapForAssetScrapCreateUpdateDto();
         CreateMapForAssetExtraPropertyChange();
-        CreateMapForAssetLinkedPosition();
+        CreateMapForLinkAsset();
         CreateMapForAdscriptionExtraProperty();
         CreateMapForBorrowRecord();
         CreateMapForBorrowRecordCreateUpdateDto();
@@ -87,7 +87,7 @@ public class AssetManagementApplicationAutoMapperProfile : Profile
             .IgnoreFullAuditedObjectProperties();
     }
 
-    private void CreateMapForAssetAdscriptionUpdateUpdateDto()
+    private void CreateMapForAssetAdscriptionUpdateDto()
     {
         CreateMap<AssetAdscriptionUpdateDto, AssetAdscription>()
             .Ignore(x => x.Id)
@@ -293,7 +293,7 @@ public class AssetManagementApplicationAutoMapperProfile : Profile
 
     }
 
-    private void CreateMapForAssetLinkedPosition()
+    private void CreateMapForLinkAsset()
     {
 
         CreateMap<LinkAssetDto, LinkAsset>(MemberList.Source);

@@ -131,14 +131,14 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
         /// </summary>
         public async Task<AssetAdscriptionDto> GetByNameAsync(string name)
         {
-            var dic = await _assetAdscriptionRepository.FindByNameAsync(name);
+            var adscription = await _assetAdscriptionRepository.FindByNameAsync(name);
             //验证
-            if (dic == null)
+            if (adscription == null)
             {
                 throw new UserFriendlyException(L["EntityIsNotExist"], logLevel: LogLevel.Warning);
             }
 
-            return MapToGetOutputDto(dic);
+            return MapToGetOutputDto(adscription);
         }
 
         /// <summary>
@@ -147,8 +147,8 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
         [AllowAnonymous]
         public async Task<ListResultDto<AssetAdscriptionDto>> GetByNamesAsync(List<string> names)
         {
-            var dics = await _assetAdscriptionRepository.GetListAsync(x=>names.Contains(x.Name));
-            return new ListResultDto<AssetAdscriptionDto>(await MapToGetListOutputDtosAsync(dics));
+            var adscriptions = await _assetAdscriptionRepository.GetListAsync(x=>names.Contains(x.Name));
+            return new ListResultDto<AssetAdscriptionDto>(await MapToGetListOutputDtosAsync(adscriptions));
         }
 
         /// <summary>
@@ -156,8 +156,8 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
         /// </summary>
         public async Task AddAdscriptionExtraPropertyAsync(List<AdscriptionExtraPropertyDto> adscriptionExtraPropertys)
         {
-            var assetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<AdscriptionExtraProperty>>();
-            var addLinkAsset = new List<AdscriptionExtraProperty>();
+            var adscriptionExtraPropertyRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<AdscriptionExtraProperty>>();
+            var addExtraProperties = new List<AdscriptionExtraProperty>();
 
             var configurations =
                 await _assetExtraPropertyConfigRepository.GetListAsync(x =>
@@ -169,18 +169,18 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
                 if (configuration == null) continue;
                 item.AssetExtraPropertyConfigId = configuration.Id;
 
-                if (await assetRepository.FirstOrDefaultAsync(p =>
+                if (await adscriptionExtraPropertyRepository.FirstOrDefaultAsync(p =>
                     p.AssetAdscriptionId == item.AssetAdscriptionId &&
                     p.AssetExtraPropertyConfigId == item.AssetExtraPropertyConfigId) == null)
                 {
-                    addLinkAsset.Add(new AdscriptionExtraProperty(item.AssetAdscriptionId,
+                    addExtraProperties.Add(new AdscriptionExtraProperty(item.AssetAdscriptionId,
                         item.AssetExtraPropertyConfigId));
                 }
             }
 
-            if (addLinkAsset.Count() > 0)
+            if (addExtraProperties.Count > 0)
             {
-                await assetRepository.InsertManyAsync(addLinkAsset);
+                await adscriptionExtraPropertyRepository.InsertManyAsync(addExtraProperties);
             }
         }
 
@@ -189,7 +189,7 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
         /// </summary>
         public async Task RemoveAdscriptionExtraPropertyAsync(List<AdscriptionExtraPropertyDto> adscriptionExtraPropertys)
         {
-            var assetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<AdscriptionExtraProperty>>();
+            var adscriptionExtraPropertyRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<AdscriptionExtraProperty>>();
             var configurations =
                 await _assetExtraPropertyConfigRepository.GetListAsync(x =>
                     adscriptionExtraPropertys.Select(a => a.FieldName).Contains(x.ColumnName));
@@ -199,7 +199,7 @@ namespace Jalrinix.AssetManagement.AssetAdscriptions
                     configurations.FirstOrDefault(p => p.ColumnName == item.FieldName)?.Id ?? Guid.Empty;
             }
 
-            await assetRepository.DeleteManyAsync(ObjectMapper
+            await adscriptionExtraPropertyRepository.DeleteManyAsync(ObjectMapper
                 .Map<List<AdscriptionExtraPropertyDto>, List<AdscriptionExtraProperty>>(adscriptionExtraPropertys));
         }
 

@@ -179,17 +179,17 @@ namespace Jalrinix.AssetManagement.AssetExtraProperties
                     item.IsEnable = true;
                 }
 
-                var temp = new List<AssetAdscription>();
+                var enabledAdscriptions = new List<AssetAdscription>();
                 var configuration = configurations.FirstOrDefault(x => x.ColumnName == item.FieldName);
                 if (configuration != null)
                 {
-                    temp = adscriptions
+                    enabledAdscriptions = adscriptions
                         .Where(x => x.AssetExtraProperties.Any(p => p.AssetExtraPropertyConfigId == configuration.Id))
                         .ToList();
                 }
 
                 var dic = new Dictionary<string, string>();
-                foreach (var adscription in temp)
+                foreach (var adscription in enabledAdscriptions)
                 {
                     dic.Add(adscription.Key, adscription.Name);
                 }
@@ -302,9 +302,8 @@ namespace Jalrinix.AssetManagement.AssetExtraProperties
 
             if (adscriptionKeys != null)
             {
-                var adscriptionIds = new List<Guid>();
                 var keys = adscriptionKeys.Split(',').Select(x => x.Trim()).ToArray();
-                adscriptionIds = (await _assetAdscriptionRepository.GetListAsync(x => keys.Contains(x.Key))
+                var adscriptionIds = (await _assetAdscriptionRepository.GetListAsync(x => keys.Contains(x.Key))
                     .ConfigureAwait(false)).Select(x => x.Id).ToList();
                 var properties = await _assetExtraPropertyConfigManager.GetEnabledExtendPropertiesAsync(adscriptionIds, false)
                     .ConfigureAwait(false);
@@ -342,8 +341,7 @@ namespace Jalrinix.AssetManagement.AssetExtraProperties
             await CurrentUnitOfWork.SaveChangesAsync().ConfigureAwait(false);
             var property = await _extendPropertyRepository.GetAsync(extendPropertyId).ConfigureAwait(false);
 
-            AssetExtraPropertyConfig? config = null;
-            config = configurations.FirstOrDefault(x => x.ColumnName == property.FieldName);
+            AssetExtraPropertyConfig? config = configurations.FirstOrDefault(x => x.ColumnName == property.FieldName);
             if (config != null)
             {
                 config.Enable();

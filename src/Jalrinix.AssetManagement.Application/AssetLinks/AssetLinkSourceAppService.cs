@@ -57,8 +57,8 @@ public class AssetLinkSourceAppService : CrudAppService<AssetLinkSource, AssetLi
     public async override Task<PagedResultDto<AssetLinkSourceDto>> GetListAsync(GetAssetLinkSourceRequestDto input)
     {
         // 若无任何数据，初始化系统内部数据
-        var count = await _assetLinkSourceRepository.AnyAsync();
-        if (!count)
+        var exists = await _assetLinkSourceRepository.AnyAsync();
+        if (!exists)
         {
             await _assetLinkSourceDataSeeder.SeedAsync(CurrentTenant.Id);
             await CurrentUnitOfWork!.SaveChangesAsync();

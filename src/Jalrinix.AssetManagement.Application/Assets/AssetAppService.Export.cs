@@ -141,7 +141,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
 
             using var package = new ExcelPackage(new FileInfo(templatePath));
             //资产数据Sheet处理
-            await SetAssetDataToExcel(package, assetResult.Items.ToList(), 3, positions, assetAdscriptions)
+            await SetAssetDataToExcel(package, assetResult.Items.ToList(), Options.StartIdx, positions, assetAdscriptions)
                 .ConfigureAwait(false);
             //位置数据Sheet处理
             SetPositionsToExcel(package, positions);

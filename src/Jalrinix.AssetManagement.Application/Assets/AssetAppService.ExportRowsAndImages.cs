@@ -37,7 +37,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
     {
         var fieldDtos = await SetAssetExtraPropertiesDataToExcel(package).ConfigureAwait(false);
 
-        var _baseDataAppService = LazyServiceProvider.LazyGetRequiredService<IBaseDataAppService>();
+        var baseDataAppService = LazyServiceProvider.LazyGetRequiredService<IBaseDataAppService>();
 
         var baseDatadtos = new List<BaseDataDto>();
 
@@ -173,7 +173,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                                     BaseDataDto? baseData = baseDatadtos.FirstOrDefault(x => x.Id == curGuid);
                                     if (baseData == null)
                                     {
-                                        baseData = await _baseDataAppService.FindAsync(curGuid).ConfigureAwait(false);
+                                        baseData = await baseDataAppService.FindAsync(curGuid).ConfigureAwait(false);
                                     }
                                     if (baseData != null)
                                     {

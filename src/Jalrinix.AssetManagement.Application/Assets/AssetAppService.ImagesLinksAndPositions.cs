@@ -109,31 +109,31 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
     }
     public async Task AddLinkAssetAsync(List<LinkAssetDto> linkAssets)
     {
-        var _assetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<LinkAsset>>();
+        var linkAssetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<LinkAsset>>();
         var addLinkAsset = new List<LinkAsset>();
         foreach (var item in linkAssets)
         {
-            var entity = await _assetRepository.FirstOrDefaultAsync(p => p.MainAssetId == item.MainAssetId && p.ToAssetId == item.ToAssetId).ConfigureAwait(false);
+            var entity = await linkAssetRepository.FirstOrDefaultAsync(p => p.MainAssetId == item.MainAssetId && p.ToAssetId == item.ToAssetId).ConfigureAwait(false);
             if (entity == null)
             {
                 addLinkAsset.Add(new LinkAsset(item.MainAssetId, item.ToAssetId));
             }
         }
-        if (addLinkAsset.Count() > 0)
+        if (addLinkAsset.Count > 0)
         {
-            await _assetRepository.InsertManyAsync(addLinkAsset, autoSave: true).ConfigureAwait(false);
+            await linkAssetRepository.InsertManyAsync(addLinkAsset, autoSave: true).ConfigureAwait(false);
         }
     }
     public async Task RemoveLinkAssetAsync(List<LinkAssetDto> linkAssets)
     {
-        var _assetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<LinkAsset>>();
-        await _assetRepository.DeleteManyAsync(ObjectMapper.Map<List<LinkAssetDto>, List<LinkAsset>>(linkAssets), autoSave: true).ConfigureAwait(false);
+        var linkAssetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<LinkAsset>>();
+        await linkAssetRepository.DeleteManyAsync(ObjectMapper.Map<List<LinkAssetDto>, List<LinkAsset>>(linkAssets), autoSave: true).ConfigureAwait(false);
     }
     public async Task<ListResultDto<AssetDto>> GetLinkAssetAsync(Guid assetId)
     {
-        var _assetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<LinkAsset>>();
-        var model = await _assetRepository.GetListAsync(p => p.MainAssetId == assetId).ConfigureAwait(false);
-        return await GetAssetsByIdsAsync(new GetAssetsByIdsRequestDto() { Ids = model.Select(p => p.ToAssetId).ToList() }).ConfigureAwait(false);
+        var linkAssetRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<LinkAsset>>();
+        var links = await linkAssetRepository.GetListAsync(p => p.MainAssetId == assetId).ConfigureAwait(false);
+        return await GetAssetsByIdsAsync(new GetAssetsByIdsRequestDto() { Ids = links.Select(p => p.ToAssetId).ToList() }).ConfigureAwait(false);
     }
 
     public async Task UpdateProductIdAsync(UpdateProductIdDto input)

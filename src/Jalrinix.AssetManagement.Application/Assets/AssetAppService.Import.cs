@@ -40,8 +40,8 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
     {
         var userAppService = LazyServiceProvider.LazyGetRequiredService<IHdUserAppService>();
         var users = (await userAppService.GetListAllAsync()).Items;
-        var iHdOrganizationUnitLookupAppService = LazyServiceProvider.LazyGetRequiredService<IHdOrganizationUnitLookupAppService>();
-        var orgs = (await iHdOrganizationUnitLookupAppService.GetListAllAsync()).Items;
+        var organizationUnitLookupAppService = LazyServiceProvider.LazyGetRequiredService<IHdOrganizationUnitLookupAppService>();
+        var orgs = (await organizationUnitLookupAppService.GetListAllAsync()).Items;
         var baseDataAppService = LazyServiceProvider.LazyGetRequiredService<IBaseDataAppService>();
         var enableExtraProperties = await _assetExtraPropertyConfigManager.GetEnabledExtendPropertiesAsync();
 
@@ -231,7 +231,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                 var user = users.FirstOrDefault(u => u.UserName == item.UsageUser);
                 if (user == null)
                 {
-                    var shoudBeOneUsers = users.Where(u => u.Name == item.UsageUser); ;
+                    var shoudBeOneUsers = users.Where(u => u.Name == item.UsageUser);
                     if (shoudBeOneUsers.Count() > 1)
                     {
                         result.AddError($"第{i + start}行【使用人】的名称【{item.UsageUser}】重复，请使用用户名！");
@@ -253,7 +253,7 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
                 var user = users.FirstOrDefault(u => u.UserName == item.OperatorUser);
                 if (user == null)
                 {
-                    var shoudBeOneUsers = users.Where(u => u.Name == item.OperatorUser); ;
+                    var shoudBeOneUsers = users.Where(u => u.Name == item.OperatorUser);
                     if (shoudBeOneUsers.Count() > 1)
                     {
                         result.AddError($"第{i + start}行【经办人】的名称【{item.OperatorUser}】重复，请使用用户名！");

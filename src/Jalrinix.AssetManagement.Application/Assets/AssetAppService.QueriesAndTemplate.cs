@@ -136,9 +136,9 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
     public async Task<AssetDto> GetByDeviceCodeAsync(string deviceCode)
     {
         Logger.LogInformation($"deviceCode={deviceCode} tenantId={CurrentTenant.Id}   ");
-        var request = await _assetRepository.GetAsync(x => x.DeviceCode == deviceCode).ConfigureAwait(false);
-        var assetExtraProperties = await _assetExtraPropertyRepository.FirstOrDefaultAsync(x => x.AssetId == request.Id).ConfigureAwait(false);
-        return await MapEntityWithDetailToDtoAsync(new AssetWithDetail(request, assetExtraProperties)).ConfigureAwait(false);
+        var asset = await _assetRepository.GetAsync(x => x.DeviceCode == deviceCode).ConfigureAwait(false);
+        var assetExtraProperties = await _assetExtraPropertyRepository.FirstOrDefaultAsync(x => x.AssetId == asset.Id).ConfigureAwait(false);
+        return await MapEntityWithDetailToDtoAsync(new AssetWithDetail(asset, assetExtraProperties)).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -25,8 +25,8 @@ public partial class AssetAppService
         }
         else
         {
-            var c = await _assetRepository.FindAsync(x => x.AssetCode == input.AssetCode).ConfigureAwait(false);
-            if (c is not null && c.Id != id)
+            var existing = await _assetRepository.FindAsync(x => x.AssetCode == input.AssetCode).ConfigureAwait(false);
+            if (existing is not null && existing.Id != id)
             {
                 throw new UserFriendlyException("资产编码已存在！");
             }
@@ -38,8 +38,8 @@ public partial class AssetAppService
         }
         else
         {
-            var c = await _assetRepository.FindAsync(x => x.DeviceCode == input.DeviceCode).ConfigureAwait(false);
-            if (c is not null && c.Id != id)
+            var existing = await _assetRepository.FindAsync(x => x.DeviceCode == input.DeviceCode).ConfigureAwait(false);
+            if (existing is not null && existing.Id != id)
             {
                 throw new UserFriendlyException("设备编码已存在！");
             }

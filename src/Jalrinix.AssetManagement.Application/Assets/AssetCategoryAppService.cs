@@ -45,17 +45,17 @@ namespace Jalrinix.AssetManagement.Assets
 
         public async Task<ListResultDto<AssetCategoryDto>> GetListAllAsync(GetAllAssetCategoriesRequestDto input)
         {
-            var getlist =new List<AssetCategory>();
+            List<AssetCategory> categories;
             if (input.CurrentId.HasValue)
             {
-                getlist = await AssetCategoryRepository.GetListReversedAsync(input.CurrentId.Value).ConfigureAwait(false);
+                categories = await AssetCategoryRepository.GetListReversedAsync(input.CurrentId.Value).ConfigureAwait(false);
             }
             else
             {
-                getlist = await AssetCategoryRepository.GetListAsync(x=>input.ParentId.HasValue? x.ParentId.HasValue && x.ParentId.Value==input.ParentId.Value: !x.ParentId.HasValue, input.Recursive).ConfigureAwait(false);
+                categories = await AssetCategoryRepository.GetListAsync(x=>input.ParentId.HasValue? x.ParentId.HasValue && x.ParentId.Value==input.ParentId.Value: !x.ParentId.HasValue, input.Recursive).ConfigureAwait(false);
                }
 
-            return new ListResultDto<AssetCategoryDto>(await MapToGetListOutputDtosAsync(getlist).ConfigureAwait(false));
+            return new ListResultDto<AssetCategoryDto>(await MapToGetListOutputDtosAsync(categories).ConfigureAwait(false));
         }
     }
 }

@@ -40,26 +40,26 @@ namespace Jalrinix.AssetManagement.BorrowAndReturns;
     }
     protected override async Task<ReturnRecord> MapToEntityAsync(CreateUpdateReturnRecordDto createInput)
     {
-        var d = await base.MapToEntityAsync(createInput);
-        d.SetOrder(createInput.OrderId, createInput.OrderCode);
-        return d;
+        var record = await base.MapToEntityAsync(createInput);
+        record.SetOrder(createInput.OrderId, createInput.OrderCode);
+        return record;
     }
     public override async Task<ReturnRecordDto> CreateAsync(CreateUpdateReturnRecordDto input)
     {
-        var d = await base.CreateAsync(input);
+        var recordDto = await base.CreateAsync(input);
         foreach (var item in input.AssetIds)
         {
-            var jieyong = await _assetBorrowReturnRecordRepository.FirstOrDefaultAsync(x => x.AssetId == item && x.ReturnRecordId == null);
-            if (jieyong == null)
+            var assetBorrowReturnRecord = await _assetBorrowReturnRecordRepository.FirstOrDefaultAsync(x => x.AssetId == item && x.ReturnRecordId == null);
+            if (assetBorrowReturnRecord == null)
             {
                 throw new Volo.Abp.UserFriendlyException($"资产{item}未被借用，无法归还");
             }
             var asset = await _assetRepository.GetAsync(item);
             asset.SetStatus(AssetStatus.InUse);
             await _assetRepository.UpdateAsync(asset);
-            jieyong.Return(d.Id);
-            await _assetBorrowReturnRecordRepository.UpdateAsync(jieyong);
+            assetBorrowReturnRecord.Return(recordDto.Id);
+            await _assetBorrowReturnRecordRepository.UpdateAsync(assetBorrowReturnRecord);
         }
-        return d;
+        return recordDto;
     }
 }

@@ -127,9 +127,8 @@ namespace Jalrinix.AssetManagement.HttpClients
         {
             if (response.Headers.Contains(AbpHttpConsts.AbpErrorFormat))
             {
-                var jsonSerializer = JsonSerializer;
                 var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var remoteServiceErrorResponse = jsonSerializer.Deserialize<RemoteServiceErrorResponse>(result);
+                var remoteServiceErrorResponse = JsonSerializer.Deserialize<RemoteServiceErrorResponse>(result);
                 throw new AbpRemoteCallException(remoteServiceErrorResponse.Error)
                 {
                     HttpStatusCode = (int)response.StatusCode

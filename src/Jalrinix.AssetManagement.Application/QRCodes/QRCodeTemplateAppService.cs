@@ -40,9 +40,9 @@ namespace Jalrinix.AssetManagement.QRCodes
         /// <inheritdoc/>
         protected override async Task<IQueryable<QRCodeTemplate>> CreateFilteredQueryAsync(QRCodeTemplateGetListInput input)
         {
-            var list = await base.CreateFilteredQueryAsync(input).ConfigureAwait(false);
+            var query = await base.CreateFilteredQueryAsync(input).ConfigureAwait(false);
 
-            return list
+            return query
                 .WhereIf(!input.Filter.IsNullOrWhiteSpace(), x => x.Name.Contains(input.Filter) || x.Description.Contains(input.Filter))
                 .WhereIf(!input.Category.IsNullOrWhiteSpace(), x => x.Category == input.Category);
         }
@@ -55,8 +55,7 @@ namespace Jalrinix.AssetManagement.QRCodes
             {
                 throw new UserFriendlyException("相同的类别下名称要保持唯一！");
             }
-            var result = await base.CreateAsync(input).ConfigureAwait(false);
-            return result;
+            return await base.CreateAsync(input).ConfigureAwait(false);
         }
     }
 }

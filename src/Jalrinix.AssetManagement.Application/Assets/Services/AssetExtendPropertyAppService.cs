@@ -111,7 +111,7 @@ namespace Jalrinix.AssetManagement.Assets
                 }
             }
 
-            List<AssetExtraPropertyConfig> notMappedConfigurations2 = notMappedConfigurations.Where(x => x.ColumnName.IsNullOrEmpty()).ToList();
+            List<AssetExtraPropertyConfig> nullColumnNameConfigurations = notMappedConfigurations.Where(x => x.ColumnName.IsNullOrEmpty()).ToList();
             List<AssetExtraPropertyConfig> mappedConfigurations = configurations.Where(x => properties.Select(p => p.FieldName).Contains(x.ColumnName)).ToList();
             foreach (var property in properties)
             {
@@ -123,8 +123,8 @@ namespace Jalrinix.AssetManagement.Assets
                 }
                 else
                 {
-                    assetExtraPropertyConfig = notMappedConfigurations2.FirstOrDefault() ?? throw new Volo.Abp.UserFriendlyException("没有可用的扩展属性配置！");
-                    notMappedConfigurations2.Remove(assetExtraPropertyConfig);
+                    assetExtraPropertyConfig = nullColumnNameConfigurations.FirstOrDefault() ?? throw new Volo.Abp.UserFriendlyException("没有可用的扩展属性配置！");
+                    nullColumnNameConfigurations.Remove(assetExtraPropertyConfig);
                     assetExtraPropertyConfig.SetAdscriptionId(input.AdscriptionId);
                     assetExtraPropertyConfig.Enable();
                     assetExtraPropertyConfig.ColumnName = property.FieldName;
@@ -155,8 +155,8 @@ namespace Jalrinix.AssetManagement.Assets
                 ).ConfigureAwait(false);
             List<AssetExtendPropertyDto> result = ObjectMapper.Map<List<ExtendPropertyDto>, List<AssetExtendPropertyDto>>(extendPropertyDtos.Items.ToList());
             List<AssetExtraPropertyConfig> configurations = await _assetExtraPropertyConfigManager.GetConfigurationsOrAddAsync().ConfigureAwait(false);
-            var coIds = configurations.Where(c => (c.AdscriptionId != null)).Select(c => c.AdscriptionId).ToList()!;
-            var adscriptions = await _assetAdscriptionRepository.GetListAsync(x => coIds.Contains(x.Id)).ConfigureAwait(false);
+            var adscriptionIds = configurations.Where(c => (c.AdscriptionId != null)).Select(c => c.AdscriptionId).ToList()!;
+            var adscriptions = await _assetAdscriptionRepository.GetListAsync(x => adscriptionIds.Contains(x.Id)).ConfigureAwait(false);
             var enabledExtendProperties = await GetEnabledExtendPropertiesAsync().ConfigureAwait(false);
 
             foreach (var item in result)
@@ -164,9 +164,9 @@ namespace Jalrinix.AssetManagement.Assets
                 if (enabledExtendProperties.Items.Select(x => x.Id).Contains(item.Id))
                     item.IsEnable = true;
                 AssetExtraPropertyConfig? configuration = configurations.FirstOrDefault(x => x.ColumnName == item.FieldName);
-                AssetAdscription? acs = adscriptions.FirstOrDefault(x => x.Id == configuration?.AdscriptionId);
-                item.AdscriptionId = acs?.Id;
-                item.AdscriptionName = acs?.Name;
+                AssetAdscription? adscription = adscriptions.FirstOrDefault(x => x.Id == configuration?.AdscriptionId);
+                item.AdscriptionId = adscription?.Id;
+                item.AdscriptionName = adscription?.Name;
             }
 
             return new PagedResultDto<AssetExtendPropertyDto>(extendPropertyDtos.TotalCount, result);
@@ -179,7 +179,7 @@ namespace Jalrinix.AssetManagement.Assets
         /// <returns></returns>
         public async Task<ExtendPropertyDto> CreateExtendPropertyAsync(CreateAssetExtendPropertyDto input)
         {
-            var extendPropertyDto = await _extendPropertyAppService.CreateAsync(new CreateUpdateExtendPropertyDto
+            return await _extendPropertyAppService.CreateAsync(new CreateUpdateExtendPropertyDto
             {
                 DataType = input.DataType,
                 FieldName = input.FieldName,
@@ -196,7 +196,6 @@ namespace Jalrinix.AssetManagement.Assets
                 EntityTypeName = Asset.EntityTypeName,
                 DataTypeId = input.DataTypeId,
             }).ConfigureAwait(false);
-            return extendPropertyDto;
         }
 
         /// <summary>
@@ -235,15 +234,14 @@ namespace Jalrinix.AssetManagement.Assets
         /// <returns></returns>
         public async Task<PagedResultDto<ExtendPropertyTemplateDto>> GetExtendPropertyTemplatesAsync(GetAssetExtendPropertyTemplateRequestDto input)
         {
-            GetExtendPropertyTemplateInput extendPropertyRequestDto = new GetExtendPropertyTemplateInput()
+            return await _extendPropertyTemplateAppService.GetListAsync(new GetExtendPropertyTemplateInput()
             {
                 SkipCount = input.SkipCount,
                 MaxResultCount = input.MaxResultCount,
                 Filter = input.Filter,
                 EntityTypeName = Asset.EntityTypeName,
                 Sorting = input.Sorting,
-            };
-            return await _extendPropertyTemplateAppService.GetListAsync(extendPropertyRequestDto).ConfigureAwait(false);
+            }).ConfigureAwait(false);
         }
 
         /// <summary>

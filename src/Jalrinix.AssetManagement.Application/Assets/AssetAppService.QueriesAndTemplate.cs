@@ -37,34 +37,8 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
 
         var extendProperties = await CheckExtendProperties(input.ExtendProperties).ConfigureAwait(false);
 
-        var assetAdscriptionIds = new List<Guid>();
-        if (!input.AssetAdscriptionKeys.IsNullOrWhiteSpace())
-        {
-            var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
-            var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key)).ConfigureAwait(false);
-            assetAdscriptionIds = assetAdscriptions.Select(x => x.Id).ToList();
-        }
-
-        var assetLinkSource = await _assetLinkSourceManager.FindByNameAsync("Jalrinix.DeviceManagement").ConfigureAwait(false);
-        if (input.LinkSourceType == AssetLinkSourceType.NotBind)
-        {
-            input.AssetLinkSourceIds = new List<Guid>();
-            input.IsLinked = null;
-        }
-
-        // 如果是未检测，那么isLinked=0
-        if (input.LinkSourceType == AssetLinkSourceType.NotDetected)
-        {
-            input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
-            input.IsLinked = false;
-        }
-
-        // 如果是已检测，那么isLinked=1
-        if (input.LinkSourceType == AssetLinkSourceType.Detected)
-        {
-            input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
-            input.IsLinked = true;
-        }
+        var assetAdscriptionIds = await GetAssetAdscriptionIdsAsync(input.AssetAdscriptionKeys).ConfigureAwait(false);
+        await CheckLinkSourceType(input).ConfigureAwait(false);
 
         var entities = await _assetRepository
             .GetListWithDetailAsync(
@@ -99,20 +73,8 @@ public partial class AssetAppService : CrudAppService<Asset, AssetDto, Guid, Get
         var conditions = CheckDynamicCondition(input.Conditions);
         var extendProperties = await CheckExtendProperties(input.ExtendProperties).ConfigureAwait(false);
 
-        var assetAdscriptionIds = new List<Guid>();
-        if (!input.AssetAdscriptionKeys.IsNullOrWhiteSpace())
-        {
-            var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
-            assetAdscriptionIds = (await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key)).ConfigureAwait(false)).Select(x => x.Id).ToList();
-        }
-
-        // 关联来源类型同列表查询：全部不限，未检测isLinked=0，已检测isLinked=1
-        if (input.LinkSourceType.HasValue)
-        {
-            var assetLinkSource = await _assetLinkSourceManager.FindByNameAsync("Jalrinix.DeviceManagement").ConfigureAwait(false);
-            input.AssetLinkSourceIds = input.LinkSourceType == AssetLinkSourceType.NotBind ? new List<Guid>() : new List<Guid> { assetLinkSource.Id };
-            input.IsLinked = input.LinkSourceType == AssetLinkSourceType.NotBind ? null : input.LinkSourceType == AssetLinkSourceType.Detected;
-        }
+        var assetAdscriptionIds = await GetAssetAdscriptionIdsAsync(input.AssetAdscriptionKeys).ConfigureAwait(false);
+        await CheckLinkSourceType(input).ConfigureAwait(false);
 
         return await _assetRepository
             .GeIdsAsync(

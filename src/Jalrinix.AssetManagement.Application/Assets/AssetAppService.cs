@@ -273,6 +273,52 @@ namespace Jalrinix.AssetManagement.Assets
             return dynamicConditions;
         }
 
+        /// <summary>
+        /// 按资产类型编码获取资产类型Id
+        /// </summary>
+        /// <param name="assetAdscriptionKeys"></param>
+        /// <returns></returns>
+        private async Task<List<Guid>> GetAssetAdscriptionIdsAsync(string? assetAdscriptionKeys)
+        {
+            var assetAdscriptionIds = new List<Guid>();
+            if (!assetAdscriptionKeys.IsNullOrWhiteSpace())
+            {
+                var assetAdscriptionKeyList = assetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
+                var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key)).ConfigureAwait(false);
+                assetAdscriptionIds = assetAdscriptions.Select(x => x.Id).ToList();
+            }
+            return assetAdscriptionIds;
+        }
+
+        /// <summary>
+        /// 按关联来源类型设置关联来源条件
+        /// </summary>
+        /// <param name="input"></param>
+        /// <returns></returns>
+        private async Task CheckLinkSourceType(GetListAllAssetRequestDto input)
+        {
+            var assetLinkSource = await _assetLinkSourceManager.FindByNameAsync("Jalrinix.DeviceManagement").ConfigureAwait(false);
+            if (input.LinkSourceType == AssetLinkSourceType.NotBind)
+            {
+                input.AssetLinkSourceIds = new List<Guid>();
+                input.IsLinked = null;
+            }
+
+            // 如果是未检测，那么isLinked=0
+            if (input.LinkSourceType == AssetLinkSourceType.NotDetected)
+            {
+                input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
+                input.IsLinked = false;
+            }
+
+            // 如果是已检测，那么isLinked=1
+            if (input.LinkSourceType == AssetLinkSourceType.Detected)
+            {
+                input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
+                input.IsLinked = true;
+            }
+        }
+
 
         /// <summary>
         /// 查找所有资产
@@ -284,35 +330,8 @@ namespace Jalrinix.AssetManagement.Assets
             var dynamicConditions = CheckDynamicCondition(input.Conditions);
             var extendProperties = await CheckExtendProperties(input.ExtendProperties);
 
-            List<Guid> assetAdscriptionIds = new();
-
-            if (!input.AssetAdscriptionKeys.IsNullOrWhiteSpace())
-            {
-                var assetAdscriptionKeyList = input.AssetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToList();
-                var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => assetAdscriptionKeyList.Contains(x.Key));
-                assetAdscriptionIds = assetAdscriptions.Select(x => x.Id).ToList();
-            }
-
-            var assetLinkSource = await _assetLinkSourceManager.FindByNameAsync("Jalrinix.DeviceManagement");
-
-            if (input.LinkSourceType == AssetLinkSourceType.All)
-            {   //全部
-                input.AssetLinkSourceIds = new List<Guid>();
-                input.IsLinked = null;
-            }
-            if (input.LinkSourceType == AssetLinkSourceType.NotLinked)
-            {
-                //非关系
-                input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
-                input.IsLinked = false;
-            }
-
-            if (input.LinkSourceType == AssetLinkSourceType.IsLinked)
-            {
-                //有关系
-                input.AssetLinkSourceIds = new List<Guid> { assetLinkSource.Id };
-                input.IsLinked = true;
-            }
+            var assetAdscriptionIds = await GetAssetAdscriptionIdsAsync(input.AssetAdscriptionKeys);
+            await CheckLinkSourceType(input);
 
             var totalcount = await _assetRepository.GetCountAsync(input.Filter, input.Status,
                 input.IsLinked, input.AssetLinkSourceIds,

@@ -186,9 +186,7 @@ namespace Jalrinix.AssetManagement.Assets
             if (!assetAdscriptionKeys.IsNullOrWhiteSpace())
             {
                 asset.AssetAdscriptions.Clear();
-                var keys = assetAdscriptionKeys.Split(",").Select(x => x.Trim()).ToArray();
-                var assetAdscriptions = await _assetAdscriptionRepository.GetListAsync(x => keys.Contains(x.Key));
-                foreach (var assetAdscriptionId in assetAdscriptions.Select(x => x.Id).ToArray())
+                foreach (var assetAdscriptionId in await GetAssetAdscriptionIdsAsync(assetAdscriptionKeys))
                 {
                     asset.AddAssetAdscription(assetAdscriptionId);
                 }
